@@ -47,5 +47,5 @@ public bool IsTrusted(DateTimeOffset nowUtc){if(!ValidUtc(nowUtc))return false;l
 static bool ValidUtc(DateTimeOffset value)=>value.Offset==TimeSpan.Zero;
 }
 public enum MfaWireRequestKind{Begin=0,Verify=1,Consume=2}
-public enum MfaProcessingDiagnostic{None,PolicyUnavailable,BeginAccepted,BeginDenied,VerifyBindingDenied,VerifyFactorDenied,VerifyRateLimited,VerifyAllowed,ConsumeDenied,ConsumeAllowed}public enum MfaDecisionKind{Challenge,Allow,Deny,RateLimited,PolicyExpired}public enum MfaOutageMode{FailClosed,BoundedFailOpen}public enum MfaScenario{RdpLogon,RdpUnlock}
+public enum MfaProcessingDiagnostic{None,PolicyUnavailable,BeginAccepted,BeginDenied,VerifyBindingDenied,VerifyFactorDenied,VerifyRateLimited,VerifyAllowed,ConsumeDenied,ConsumeAllowed,ActivationInactive}public enum MfaDecisionKind{Challenge,Allow,Deny,RateLimited,PolicyExpired,Unavailable}public enum MfaOutageMode{FailClosed,BoundedFailOpen}public enum MfaScenario{RdpLogon,RdpUnlock}
 public enum MfaBeginDenial{None,SubjectMissing,BootMismatch,SessionMismatch,ScenarioMissing,SubjectOutsidePolicy,ScenarioOutsidePolicy,SubjectEnvelopeMissing}

@@ -59,7 +59,7 @@ public static class MfaOfflinePolicyCodec
             // formatting invalidates every existing signature.
             writer.WriteStartObject(); writer.WriteNumber("agent_epoch", value.AgentEpoch); writer.WriteString("agent_id", value.AgentId); writer.WriteString("expires_at", value.ExpiresAt.ToString("O")); writer.WriteString("issued_at", value.IssuedAt.ToString("O")); writer.WriteString("key_id", value.KeyId);
             writer.WriteString("outage_mode", value.OutageMode == MfaOutageMode.FailClosed ? "fail_closed" : "bounded_fail_open"); writer.WriteNumber("policy_version", value.PolicyVersion); writer.WritePropertyName("scenarios"); writer.WriteStartArray();
-            foreach (var scenario in value.Scenarios) writer.WriteStringValue(scenario == MfaScenario.Logon ? "rdp_logon" : "rdp_unlock"); writer.WriteEndArray(); writer.WriteString("server_id", value.ServerId);
+            foreach (var scenario in value.Scenarios) writer.WriteStringValue(scenario == MfaScenario.RdpLogon ? "rdp_logon" : "rdp_unlock"); writer.WriteEndArray(); writer.WriteString("server_id", value.ServerId);
             writer.WritePropertyName("subject_sids"); writer.WriteStartArray(); foreach (var sid in value.SubjectSids) writer.WriteStringValue(sid); writer.WriteEndArray(); writer.WriteString("tenant_id", value.TenantId); writer.WriteEndObject();
         }
         return stream.ToArray();

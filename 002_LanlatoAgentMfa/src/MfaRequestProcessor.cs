@@ -76,13 +76,13 @@ public sealed class MfaRequestProcessor
     {
         // Checks run in order and the first failure is recorded. Subject state is read from the
         // store only after every other check passes.
-        LastBeginDenial = wire.SubjectSid == null ? MfaBeginDenial.MissingSubject
-            : wire.BootId != bootId ? MfaBeginDenial.StaleBoot
-            : wire.WindowsSessionId != peer.WindowsSessionId ? MfaBeginDenial.WrongSession
-            : wire.Scenario == null ? MfaBeginDenial.InvalidScenario
-            : !policy.SubjectSids.Contains(wire.SubjectSid, StringComparer.Ordinal) ? MfaBeginDenial.SubjectNotEnrolled
-            : !policy.Scenarios.Contains(wire.Scenario.Value) ? MfaBeginDenial.ScenarioNotEnabled
-            : store.ReadEncryptedSubject(wire.SubjectSid) == null ? MfaBeginDenial.MissingSubjectState
+        LastBeginDenial = wire.SubjectSid == null ? MfaBeginDenial.SubjectMissing
+            : wire.BootId != bootId ? MfaBeginDenial.BootMismatch
+            : wire.WindowsSessionId != peer.WindowsSessionId ? MfaBeginDenial.SessionMismatch
+            : wire.Scenario == null ? MfaBeginDenial.ScenarioMissing
+            : !policy.SubjectSids.Contains(wire.SubjectSid, StringComparer.Ordinal) ? MfaBeginDenial.SubjectOutsidePolicy
+            : !policy.Scenarios.Contains(wire.Scenario.Value) ? MfaBeginDenial.ScenarioOutsidePolicy
+            : store.ReadEncryptedSubject(wire.SubjectSid) == null ? MfaBeginDenial.SubjectEnvelopeMissing
             : MfaBeginDenial.None;
         if (LastBeginDenial != MfaBeginDenial.None)
         {
@@ -149,7 +149,7 @@ public sealed class MfaRequestProcessor
             return MfaWireProtocol.Consumed(wire.AttemptId, wire.ConnectionNonce, grantId, false);
         }
         var accepted = registry.Consume(bound.Grant, now);
-        LastDiagnostic = accepted ? MfaProcessingDiagnostic.ConsumeAccepted : MfaProcessingDiagnostic.ConsumeDenied;
+        LastDiagnostic = accepted ? MfaProcessingDiagnostic.ConsumeAllowed : MfaProcessingDiagnostic.ConsumeDenied;
         if (accepted)
         {
             // A grant the registry rejects stays until it expires.

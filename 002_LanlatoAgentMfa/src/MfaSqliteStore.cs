@@ -1,10 +1,19 @@
+using System.Globalization;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
 using SQLitePCL;
 
 namespace Lanlato.Agent.Mfa;
 public static class MfaBootIdentity
 {
     private static readonly byte[] Domain = System.Text.Encoding.ASCII.GetBytes("lanlato-mfa-boot-v1\0");
+    /// <summary>
+    /// First 16 bytes of SHA-256 over the tag and ASCII "{installationId:D}\0{bootCounter}", the
+    /// same form as AgentBootIdentity: one boot of one installation always yields the same id.
+    /// </summary>
+    public static Guid Derive(Guid installationId, long bootCounter)
+        => new(SHA256.HashData([.. Domain, .. Encoding.ASCII.GetBytes(string.Create(CultureInfo.InvariantCulture, $"{installationId:D}\0{bootCounter}"))]).AsSpan(0, 16));
 }
 /// <summary>
 /// Wraps one SQLite connection opened in serialized (FULLMUTEX) mode. It creates the file only when
@@ -91,4 +100,4 @@ internal sealed class MfaNativeDatabase : IDisposable
     private static void Check(int code) { if (code != raw.SQLITE_OK) throw new MfaStoreException(code); }
     public void Dispose() { handle.Dispose(); }
 }
-public sealed class MfaStoreException : System.IO.IOException { public int Code { get; } }
+public sealed class MfaStoreException : System.IO.IOException { public MfaStoreException(int code) : base($"MFA SQLite error {code}.") { Code = code; } public int Code { get; } }

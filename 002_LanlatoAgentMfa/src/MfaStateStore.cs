@@ -306,7 +306,7 @@ public sealed class MfaStateStore : IDisposable
             // Any scenario other than Logon is stored as rdp_unlock.
             database.Execute("INSERT INTO recovery_tickets(ticket_id,digest_sha256,subject_sid,scenario,action,consumed_utc,expires_utc) VALUES($id,$digest,$sid,$scenario,$action,$consumed,$expires)",
                 ("$id", ticket.TicketId.ToString("D")), ("$digest", digest), ("$sid", ticket.SubjectSid),
-                ("$scenario", ticket.Scenario == MfaScenario.Logon ? "rdp_logon" : "rdp_unlock"), ("$action", ticket.Action),
+                ("$scenario", ticket.Scenario == MfaScenario.RdpLogon ? "rdp_logon" : "rdp_unlock"), ("$action", ticket.Action),
                 ("$consumed", now.ToString("O")), ("$expires", ticket.ExpiresAt.ToString("O")));
             Commit();
             return true;

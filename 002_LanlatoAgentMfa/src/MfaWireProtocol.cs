@@ -220,6 +220,7 @@ public static class MfaWireProtocol
             MfaDecisionKind.Deny => "deny",
             MfaDecisionKind.RateLimited => "rate_limited",
             MfaDecisionKind.PolicyExpired => "policy_expired",
+            MfaDecisionKind.Unavailable => "unavailable",
             _ => throw new ArgumentOutOfRangeException(nameof(value))
         };
 }

@@ -10,7 +10,6 @@ public enum AiVisibility { Unknown, Available }
 /// Like any enum, an unset value here reads as Prepared, the first member.
 /// </summary>
 public enum CleanupState { Prepared, Applied, RemoveRequested, Removed }
-public enum FailureDisposition { MonitorOnly, CountCredentialFailure, OperationalAlert }
 /// <summary>
 /// Explicit values keep each member's number fixed if the members are reordered, and 0 is
 /// NotPermitted.
@@ -25,12 +24,21 @@ public enum AccessHostWinRmStatus
 }
 
 /// <summary>
+/// What the Store holds for Core and Transport: the staged policy batch (null when none is
+/// pending), the local leases and the highest server sequence seen.
+/// </summary>
+public sealed record AccessStoreSnapshot(
+    AgentV3AccessPolicies? PendingBatch,
+    AccessLocalLease[] LocalLeases,
+    long LastServerSequence);
+
+/// <summary>
 /// Every member takes a cancellation token, and only ExecuteAndVerifyEffectAsync returns a success
 /// flag.
 /// </summary>
 public interface IAccessCoreBoundary
 {
-    Task<AccessCoreSnapshot> ReadStateAsync(CancellationToken cancellation);
+    Task<AccessStoreSnapshot> ReadStateAsync(CancellationToken cancellation);
     Task<AccessLocalLease> PrepareEffectAsync(AccessEnforcementIntent intent, DateTimeOffset nowUtc, CancellationToken cancellation);
     Task<bool> ExecuteAndVerifyEffectAsync(AccessEnforcementIntent intent, CancellationToken cancellation);
     Task CompleteEffectAsync(AccessEnforcementIntent intent, DateTimeOffset nowUtc, CancellationToken cancellation);

@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace Lanlato.Agent.Core;
@@ -9,4 +11,20 @@ public static class AgentBootIdentity
     /// hash.
     /// </summary>
     private static readonly byte[] Domain = Encoding.ASCII.GetBytes("lanlato-agent-boot-v1\0");
+
+    /// <summary>
+    /// Names one boot of one installation: the first 16 bytes of SHA-256 over the tag followed by
+    /// ASCII "{installationId:D}\0{bootCounter}". The same installation and counter always give
+    /// the same id, and a new boot (a higher counter) gives a new one.
+    /// </summary>
+    public static Guid Derive(Guid installationId, long bootCounter)
+    {
+        if (installationId == Guid.Empty) throw new ArgumentException("Installation id required.", nameof(installationId));
+        ArgumentOutOfRangeException.ThrowIfNegative(bootCounter);
+        var identity = Encoding.ASCII.GetBytes(string.Create(CultureInfo.InvariantCulture, $"{installationId:D}\0{bootCounter}"));
+        var input = new byte[Domain.Length + identity.Length];
+        Domain.CopyTo(input, 0);
+        identity.CopyTo(input, Domain.Length);
+        return new Guid(SHA256.HashData(input).AsSpan(0, 16));
+    }
 }

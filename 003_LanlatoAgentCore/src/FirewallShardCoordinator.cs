@@ -63,7 +63,7 @@ public sealed class FirewallShardCoordinator : IDisposable
             var successor = FirewallShardSnapshot.Create(key, predecessor is null ? LastGeneration(key) + 1 :
                 predecessor.Generation + 1, lease.LocalAddress, lease.LocalPort,
                 (predecessor?.Members ?? Array.Empty<FirewallShardMember>()).Append(member), shardKey);
-            var kind = predecessor is null ? FirewallShardTransitionKind.Create : FirewallShardTransitionKind.Append;
+            var kind = predecessor is null ? FirewallShardTransitionKind.Add : FirewallShardTransitionKind.Superset;
             // The ID depends only on rule name, operation and generation, so a retry of the same
             // step produces the same ID.
             workflow.Apply(new FirewallShardTransition(TransitionId(lease.RuleName, "apply",
@@ -85,10 +85,10 @@ public sealed class FirewallShardCoordinator : IDisposable
             if (expected is null) continue;
             if (expected != MemberFor(lease)) throw new InvalidDataException("Shard removal member mismatch.");
             var remaining = predecessor.Members.Where(value => value.BanId != lease.BanId).ToArray();
-            // Removing the last member yields a Remove with no successor; otherwise a Replace.
+            // Removing the last member yields a Remove with no successor; otherwise a Subset.
             var successor = remaining.Length == 0 ? null : FirewallShardSnapshot.Create(key,
                 predecessor.Generation + 1, predecessor.LocalAddress, predecessor.LocalPort, remaining, shardKey);
-            var kind = successor is null ? FirewallShardTransitionKind.Remove : FirewallShardTransitionKind.Replace;
+            var kind = successor is null ? FirewallShardTransitionKind.Remove : FirewallShardTransitionKind.Subset;
             workflow.Apply(new FirewallShardTransition(TransitionId(lease.RuleName, "remove",
                 predecessor.Generation), kind, predecessor, successor), SnapshotAllowed);
             if (successor is null) snapshots.Remove(key); else snapshots[key] = successor;
@@ -112,7 +112,7 @@ public sealed class FirewallShardCoordinator : IDisposable
                 // Sorted names keep the ID independent of enumeration order.
                 var identity = string.Join('|', expired.Select(value => LogicalRuleName(value,
                     predecessor.Key.Protocol)).Order(StringComparer.Ordinal));
-                var kind = successor is null ? FirewallShardTransitionKind.Remove : FirewallShardTransitionKind.Replace;
+                var kind = successor is null ? FirewallShardTransitionKind.Remove : FirewallShardTransitionKind.Subset;
                 workflow.Apply(new FirewallShardTransition(TransitionId(identity, "guard",
                     predecessor.Generation), kind, predecessor, successor), SnapshotAllowed);
                 removed += expired.Length;
@@ -163,7 +163,7 @@ public sealed class FirewallShardCoordinator : IDisposable
     private bool SnapshotAllowed(FirewallShardSnapshot snapshot) => snapshot.Key.InstallationId ==
         installationId && snapshot.Key.Scope == scope;
     /// <summary>
-    /// With no history this returns 0, so a first Create gets generation 1.
+    /// With no history this returns 0, so a first Add gets generation 1.
     /// </summary>
     private long LastGeneration(FirewallShardKey key) =>
         journal.Read().Values.Where(value => KeyOf(value.Transition) == key).Select(value => TransitionGeneration(value.Transition)).DefaultIfEmpty().Max();

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 namespace Lanlato.Agent.Core;
@@ -128,6 +129,28 @@ public sealed record FirewallShardKey(
     int Bucket)
 {
     public const int BucketCount = 32;
+
+    /// <summary>
+    /// Picks the bucket for one remote address as HMAC-SHA256 under the derived bucket key over
+    /// the endpoint id (16 bytes, RFC 4122 order), the protocol byte and the address bytes; the
+    /// first four digest bytes, big-endian, modulo 32. Without the key the bucket of an address
+    /// cannot be predicted, so a sender cannot crowd one shard.
+    /// </summary>
+    public static int SelectBucket(Guid endpointId, int protocol, IPAddress address, ReadOnlySpan<byte> shardKey)
+    {
+        ArgumentNullException.ThrowIfNull(address);
+        if (shardKey.Length != 32) throw new ArgumentException("256-bit shard key required.", nameof(shardKey));
+        if (endpointId == Guid.Empty || protocol is not (6 or 17))
+            throw new InvalidDataException("Invalid firewall shard bucket input.");
+        Span<byte> data = stackalloc byte[16 + 1 + 16];
+        endpointId.TryWriteBytes(data, bigEndian: true, out _);
+        data[16] = (byte)protocol;
+        if (!address.TryWriteBytes(data[17..], out var written))
+            throw new InvalidDataException("Invalid firewall shard bucket address.");
+        Span<byte> digest = stackalloc byte[32];
+        HMACSHA256.HashData(shardKey, data[..(17 + written)], digest);
+        return (int)(System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(digest) % BucketCount);
+    }
 
     public void Validate()
     {

@@ -2,14 +2,6 @@ using Lanlato.Agent.Core;
 
 namespace Lanlato.Agent.Windows;
 
-/// <summary>
-/// PendingBatch may be null; LastServerSequence records the highest server sequence seen.
-/// </summary>
-public sealed record AccessStoreSnapshot(
-    AgentV3AccessPolicies? PendingBatch,
-    AccessLocalLease[] LocalLeases,
-    long LastServerSequence);
-
 public sealed record AccessStoreStageResult(long Sequence, bool Staged);
 public sealed record AccessStoreEffectResult(bool Replayed, AccessLocalLease Lease);
 public sealed record AccessStoreRelayStageResult(DateTimeOffset ServerTime, bool Staged);
