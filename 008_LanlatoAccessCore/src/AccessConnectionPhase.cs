@@ -19,4 +19,6 @@ public enum AccessConnectionPhase
     Revoked,
     Expired,
     LocalTransportStopped,
+    Failed,
+    CleanupPending,
 }

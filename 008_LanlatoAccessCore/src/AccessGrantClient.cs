@@ -241,7 +241,7 @@ public static class AccessOperationProof
         Base64Url.Decode(proofNonce, 32);
     }
 
-    private static void ValidateSignature(byte[] signature)
+    internal static void ValidateSignature(byte[] signature)
     {
         if (signature.Length < 64 || signature.Length > 80)
             throw new InvalidOperationException("Unexpected ECDSA signature size.");

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json;
+using Lanlato.Agent.Core;
 
 namespace Lanlato.Access.Core;
 
@@ -62,7 +63,7 @@ public sealed class RelayUdpDirectOffer
         // end before expiry. For example, 3000 ms needs more than three seconds of session left.
         if (keyText is null || keyText.Length != 64 || !properties.TryGetValue("probe_timeout_ms", out var timeout) || timeout.ValueKind != JsonValueKind.Number || !timeout.TryGetInt32(out var timeoutMs) || timeoutMs is < 100 or > 3000 || expiresAt <= now.AddMilliseconds(timeoutMs))
             throw new InvalidDataException("Direct offer binding rejected.");
-        var candidate = AccessApiClient.ParseDirectCandidate(peer.GetString());
+        var candidate = AccessRelaySessionProtocol.ParseDirectCandidate(peer.GetString());
         try { return (false, new RelayUdpDirectOffer(candidate, Convert.FromHexString(keyText), TimeSpan.FromMilliseconds(timeoutMs))); }
         catch (FormatException ex) { throw new InvalidDataException("Invalid direct probe key.", ex); }
     }
