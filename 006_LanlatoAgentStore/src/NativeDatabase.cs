@@ -1,7 +1,7 @@
 using SQLitePCL;
 namespace Lanlato.Agent.Store;
 
-public sealed class StoreException:IOException { public int Code { get; } }
+public sealed class StoreException:IOException { public StoreException(int code):base($"Store SQLite error {code}."){Code=code;} public int Code { get; } }
 
 internal sealed class NativeDatabase:IDisposable
 {

@@ -1821,7 +1821,7 @@ public sealed class StateStore : IDisposable
             throw new ArgumentException("Existing bound Store database required.");
         // Maintenance runs on its own connection and is not part of a Store instance, so it works
         // on a database file no Store holds open.
-        using var database = new NativeDatabase(Path.GetFullPath(file));
+        using var database = new NativeDatabase(Path.GetFullPath(file), create: false);
         database.Execute("PRAGMA foreign_keys=ON");
         if (database.Scalar("PRAGMA foreign_keys") != "1")
             throw new InvalidDataException("Store maintenance foreign key enforcement unavailable.");
