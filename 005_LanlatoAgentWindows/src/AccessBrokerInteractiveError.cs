@@ -97,7 +97,7 @@ public static class AccessBrokerInteractiveError
                     stream,
                     JsonSerializer.SerializeToUtf8Bytes(response, IpcSession.JsonOptions),
                     TimeSpan.FromSeconds(2),
-                    cancellationToken: cancellation)
+                    cancellation: cancellation)
                 .ConfigureAwait(false);
             return true;
         }

@@ -15,5 +15,5 @@ public static class AccessBrokerInteractiveFrames
             stream,
             TimeSpan.FromSeconds(10),
             TimeSpan.FromSeconds(2),
-            cancellationToken: cancellation);
+            cancellation: cancellation);
 }

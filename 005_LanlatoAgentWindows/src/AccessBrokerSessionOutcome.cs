@@ -5,4 +5,4 @@ namespace Lanlato.Agent.Windows;
 /// <summary>
 /// Pairs the process receipt with why its session ended; ExitCode may be null.
 /// </summary>
-public sealed record AccessBrokerSessionOutcome(AccessInteractiveProcessReceipt Process, AccessBrokerSessionEndReason Reason, uint? ExitCode);
+public sealed record AccessBrokerSessionOutcome(AccessInteractiveProcessReceipt Process, AccessBrokerSessionEndReason Reason, uint? ExitCode = null);

@@ -43,12 +43,12 @@ public sealed class AccessBrokerUserProxy : IAccessBrokerEndpointProjection, IAs
         IAccessWfpFilterEngine engine)
     {
         this.expected = expected;
-        // The lease must match, and the name must be "LanlatoAccess-" (11 characters) followed by
-        // exactly 20 hex digits, for 31 in all.
+        // The lease must match, and the name must be "LanlatoAccess-" (14 characters) followed by
+        // exactly 17 hex digits, for 31 in all.
         if (connectivity.LeaseId != expected.Binding.LeaseId ||
             !tunnelName.StartsWith("LanlatoAccess-", StringComparison.Ordinal) ||
             tunnelName.Length != 31 ||
-            tunnelName[11..].Any(c => !Uri.IsHexDigit(c)))
+            tunnelName[14..].Any(c => !Uri.IsHexDigit(c)))
             throw new UnauthorizedAccessException("User tunnel lease binding rejected.");
         tunnel = tunnelName;
         var ipv6 = expected.Binding.RdpEndpoint.Address.AddressFamily == AddressFamily.InterNetworkV6;

@@ -89,7 +89,7 @@ public sealed class AccessClientRelaySessionCoordinator
             lifetime=CancellationTokenSource.CreateLinkedTokenSource(cancellation);
             if(direct is not null)
             {
-                IPEndPoint address=AccessApiClient.ParseDirectCandidate(direct.Endpoint);
+                IPEndPoint address=AccessRelaySessionProtocol.ParseDirectCandidate(direct.Endpoint);
                 var current=await endpointTool.ReadPeerEndpointAsync(tunnelName,key,cancellation).ConfigureAwait(false)
                     ?? throw new InvalidDataException("Direct probe peer is absent.");
                 var coordinator=new WireGuardDirectUpgradeCoordinator(endpointTool,clock);

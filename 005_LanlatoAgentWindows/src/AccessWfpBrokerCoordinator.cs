@@ -5,7 +5,6 @@ using System.Security.Principal;
 using System.Text.Json;
 using Lanlato.Access.Core;
 using Microsoft.Win32.SafeHandles;
-using static Lanlato.Agent.Windows.AccessPrivilegedContract;
 
 namespace Lanlato.Agent.Windows;
 

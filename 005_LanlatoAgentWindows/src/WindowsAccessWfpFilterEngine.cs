@@ -42,7 +42,7 @@ public sealed class WindowsAccessWfpFilterEngine : IAccessWfpFilterEngine, IDisp
         Throw(result, "read filter");
         // Any difference, including a foreign tag or changed fields, is reported as a conflict and
         // never as Missing.
-        try { return Task.FromResult(FilterIsExact(pointer, filter, ownershipTag, encoded) ? AccessWfpFilterState.Exact : AccessWfpFilterState.ConflictWithDifferentOwnership); }
+        try { return Task.FromResult(FilterIsExact(pointer, filter, ownershipTag, encoded) ? AccessWfpFilterState.Exact : AccessWfpFilterState.Conflict); }
         finally { Native.FwpmFreeMemory0(ref pointer); }
     }
 
@@ -178,7 +178,7 @@ public sealed class WindowsAccessWfpFilterEngine : IAccessWfpFilterEngine, IDisp
             FieldKey = item.FieldKey,
             MatchType = 0,
             Value = item.DataType switch {
-                AccessWfpNativeDataType.Uint16 or AccessWfpNativeDataType.Uint32 or AccessWfpNativeDataType.Uint64 or AccessWfpNativeDataType.Ipv6AddressAndMask => new FwpValue((int)item.DataType, new nint(checked((long)item.Scalar))),
+                AccessWfpNativeDataType.UInt8 or AccessWfpNativeDataType.UInt16 or AccessWfpNativeDataType.UInt32 or AccessWfpNativeDataType.UInt64 or AccessWfpNativeDataType.Ipv6AddressAndMask => new FwpValue((int)item.DataType, new nint(checked((long)item.Scalar))),
                 AccessWfpNativeDataType.ByteArray16 => new FwpValue((int)item.DataType, memory.Bytes(item.Data)),
                 AccessWfpNativeDataType.ByteBlob or AccessWfpNativeDataType.SecurityDescriptor => new FwpValue((int)item.DataType, memory.Struct(memory.Blob(item.Data))),
                 _ => throw new InvalidDataException("Unsupported native WFP value.")

@@ -50,7 +50,7 @@ if ($null -eq $observed -or $observed -le $previous.QuickScanEndTime -or $observ
     {
         // The deadline gates only the start; a started scan may run up to 25 minutes past it.
         if (DateTimeOffset.UtcNow >= startDeadline)
-            return new("rejected", "E_WINDOWS_UPDATE_WINDOW_CLOSED", 0, 0, false, false, Windows: null);
+            return new("rejected", "E_WINDOWS_UPDATE_WINDOW_CLOSED", 0, 0, false, false, UpdateCheck: null);
         var result = await JobProcess.RunAsync(Path.Combine(Environment.SystemDirectory, "WindowsPowerShell", "v1.0", "powershell.exe"),
             ["-NoLogo", "-NoProfile", "-NonInteractive", "-Command", Scan], TimeSpan.FromMinutes(25), 128 * 1024 * 1024, 1, cancellation,
             terminationGraceSeconds: 10);
@@ -59,13 +59,13 @@ if ($null -eq $observed -or $observed -le $previous.QuickScanEndTime -or $observ
         return result switch
         {
             { TimedOut: false, Cancelled: false, ExitConfirmed: true, ExitCode: 0u } =>
-                new("succeeded", null, 0, 0, false, false, Windows: null),
+                new("succeeded", null, 0, 0, false, false, UpdateCheck: null),
             { TimedOut: false, Cancelled: false, ExitConfirmed: true, ExitCode: 3u } =>
-                new("rejected", "E_DEFENDER_SCAN_UNAVAILABLE", 0, 0, false, false, Windows: null),
+                new("rejected", "E_DEFENDER_SCAN_UNAVAILABLE", 0, 0, false, false, UpdateCheck: null),
             { TimedOut: false, Cancelled: false, ExitConfirmed: true, ExitCode: 4u } =>
-                new("unknown_outcome", "E_DEFENDER_SCAN_OUTCOME_UNKNOWN", 0, 0, false, false, Windows: null),
-            { TimedOut: false, Cancelled: false, ExitConfirmed: true } => new("failed", "E_DEFENDER_SCAN_FAILED", 0, 0, false, false, Windows: null),
-            _ => new("unknown_outcome", "E_DEFENDER_SCAN_OUTCOME_UNKNOWN", 0, 0, false, false, Windows: null),
+                new("unknown_outcome", "E_DEFENDER_SCAN_OUTCOME_UNKNOWN", 0, 0, false, false, UpdateCheck: null),
+            { TimedOut: false, Cancelled: false, ExitConfirmed: true } => new("failed", "E_DEFENDER_SCAN_FAILED", 0, 0, false, false, UpdateCheck: null),
+            _ => new("unknown_outcome", "E_DEFENDER_SCAN_OUTCOME_UNKNOWN", 0, 0, false, false, UpdateCheck: null),
         };
     }
 }

@@ -112,7 +112,7 @@ public sealed class WindowsWireGuardTunnelServiceHost : IWireGuardTunnelServiceH
         {
             "/installtunnelservice", configurationPath
         }, TimeSpan.FromSeconds(15), hardProcessMemoryBytes: 128 * 1024 * 1024,
-           activeProcessLimit: 1, cancellation, outputCaptureBytes: 10).ConfigureAwait(false);
+           activeProcessLimit: 1, cancellation, terminationGraceSeconds: 10).ConfigureAwait(false);
         if (!result.ExitConfirmed || result.ExitCode != 0)
         {
             throw new InvalidDataException("WireGuard tunnel installation failed.");
@@ -137,7 +137,7 @@ public sealed class WindowsWireGuardTunnelServiceHost : IWireGuardTunnelServiceH
         {
             "/uninstalltunnelservice", tunnelName
         }, TimeSpan.FromSeconds(15), hardProcessMemoryBytes: 128 * 1024 * 1024,
-           activeProcessLimit: 1, cancellation, outputCaptureBytes: 10).ConfigureAwait(false);
+           activeProcessLimit: 1, cancellation, terminationGraceSeconds: 10).ConfigureAwait(false);
         if (!result.ExitConfirmed || result.ExitCode != 0)
         {
             throw new InvalidDataException("WireGuard tunnel removal failed.");
@@ -207,7 +207,7 @@ public sealed class WindowsWireGuardTunnelServiceHost : IWireGuardTunnelServiceH
         JobResult result = await JobProcess.RunAsync(
             Path.Combine(Environment.SystemDirectory, "sc.exe"), args,
             TimeSpan.FromSeconds(12), hardProcessMemoryBytes: 128 * 1024 * 1024,
-            activeProcessLimit: 1, cancellation, outputCaptureBytes: 10).ConfigureAwait(false);
+            activeProcessLimit: 1, cancellation, terminationGraceSeconds: 10).ConfigureAwait(false);
         if (!result.ExitConfirmed || result.ExitCode != 0)
         {
             throw new InvalidDataException("Embedded WireGuard service operation failed.");

@@ -72,7 +72,7 @@ public sealed class WireGuardDirectUpgradeCoordinator
         {
             await tool.SetPeerEndpointAsync(
                 tunnelName, peerPublicKey, directEndpoint,
-                keepaliveSeconds: countersAvailable ? 1 : 25, cancellation)
+                persistentKeepaliveSeconds: countersAvailable ? 1 : 25, cancellation)
                 .ConfigureAwait(false);
             changed = true;
             // With no earlier handshake there is no baseline, so one is triggered explicitly.
@@ -126,7 +126,7 @@ public sealed class WireGuardDirectUpgradeCoordinator
                         // held and the counters did not go backwards.
                         await tool.SetPeerEndpointAsync(
                             tunnelName, peerPublicKey, directEndpoint,
-                            keepaliveSeconds: 25, cancellation)
+                            persistentKeepaliveSeconds: 25, cancellation)
                             .ConfigureAwait(false);
                         WireGuardEndpointObservation confirmed =
                             await tool.ReadPeerEndpointAsync(
@@ -212,7 +212,7 @@ public sealed class WireGuardDirectUpgradeCoordinator
         }
         await tool.SetPeerEndpointAsync(
             tunnelName, peerPublicKey, relayEndpoint,
-            keepaliveSeconds: 25, CancellationToken.None).ConfigureAwait(false);
+            persistentKeepaliveSeconds: 25, CancellationToken.None).ConfigureAwait(false);
         WireGuardEndpointObservation result =
             await tool.ReadPeerEndpointAsync(
                 tunnelName, peerPublicKey, CancellationToken.None)

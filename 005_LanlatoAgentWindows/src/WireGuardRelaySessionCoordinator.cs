@@ -47,13 +47,13 @@ public sealed partial class WireGuardRelaySessionCoordinator : IWireGuardRelaySe
 
     private static void ValidatePlan(WireGuardRelaySessionPlan plan, DateTimeOffset now)
     {
-        // Times must carry a zero (UTC) offset, and the session must outlive now by more than six
-        // minutes; a plan expiring inside that window is rejected like a malformed one. Role
-        // accepts only the exact lowercase "client" or "server".
+        // Times must carry a zero (UTC) offset, and the session must end after now and no more
+        // than six minutes ahead, the cap of every relay session. Role accepts only the exact
+        // lowercase "client" or "server".
         if (now.Offset != TimeSpan.Zero
             || plan.SessionExpiresAt.Offset != TimeSpan.Zero
             || plan.SessionExpiresAt <= now
-            || plan.SessionExpiresAt <= now.AddMinutes(6)
+            || plan.SessionExpiresAt > now.AddMinutes(6)
             || plan.WireGuardListenPort is < 1 or > 65535
             || plan.RelayPort is < 1 or > 65535
             || plan.OriginalKeepaliveSeconds is < 0 or > 65535

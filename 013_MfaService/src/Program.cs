@@ -2,8 +2,11 @@ using System;
 using System.IO;
 using System.Runtime.Versioning;
 using System.Security.Cryptography;
+using System.Text.Json;
 using System.Threading.Tasks;
+using Lanlato.Agent.Core;
 using Lanlato.Agent.Mfa;
+using Lanlato.Agent.MfaService;
 using Lanlato.Agent.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -117,7 +120,43 @@ internal sealed record MfaServiceConfiguration(
     long PolicyVersion,
     bool ActivationAllowed,
     ExpectedPipePeer? TransportPeer = null,
-    string? PolicyPublicKeySpki = null);
+    string? PolicyPublicKeySpki = null)
+{
+    public static MfaServiceConfiguration Load(string path)
+    {
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+        // Size is checked before parsing, so an empty file or one over 16 KiB is never parsed.
+        if (stream.Length is < 1 or > 16_384) throw new InvalidDataException("Invalid MFA configuration.");
+        var bytes = new byte[(int)stream.Length];
+        stream.ReadExactly(bytes);
+        // StrictJson refuses duplicate names; unknown members and missing required constructor
+        // parameters fail deserialization.
+        using var document = StrictJson.ParseObject(bytes, 16_384);
+        var configuration = document.Deserialize<MfaServiceConfiguration>(IpcSession.JsonOptions)
+            ?? throw new InvalidDataException("Missing MFA configuration.");
+        if (!Path.IsPathFullyQualified(configuration.DatabasePath) || !Path.IsPathFullyQualified(configuration.HeartbeatPath))
+            throw new InvalidDataException("MFA paths must be absolute.");
+        // The store binding names this installation, and the pipes and the key belong to the
+        // LanlatoMfa service. Unavailable replies carry PolicyVersion, which must be at least 1.
+        if (configuration.InstallationId == Guid.Empty || configuration.Binding?.InstallationId != configuration.InstallationId
+            || string.IsNullOrWhiteSpace(configuration.KeyName) || configuration.PolicyVersion < 1
+            || !string.Equals(configuration.OwnerSid, PipePeerIdentity.ServiceSid("LanlatoMfa"), StringComparison.Ordinal))
+            throw new InvalidDataException("MFA service binding rejected.");
+        // The provisioning listener starts whenever a policy key is set and admits only the
+        // Transport service.
+        if (configuration.PolicyPublicKeySpki is not null && configuration.TransportPeer is null
+            || configuration.TransportPeer is not null && (!Path.IsPathFullyQualified(configuration.TransportPeer.ImagePath)
+                || !string.Equals(configuration.TransportPeer.ServiceSid, PipePeerIdentity.ServiceSid("LanlatoTransport"), StringComparison.Ordinal)))
+            throw new InvalidDataException("MFA Transport peer identity rejected.");
+        if (configuration.ActivationAllowed && configuration.PolicyPublicKeySpki is null)
+            throw new InvalidDataException("Active MFA requires a policy authority.");
+        // A malformed policy key fails here, at configuration time, rather than at service start.
+        if (configuration.PolicyPublicKeySpki is not null) Program.PolicyPublicKey(configuration).Dispose();
+        // The heartbeat and the IPC audit share this directory.
+        Directory.CreateDirectory(Path.GetDirectoryName(configuration.HeartbeatPath)!);
+        return configuration;
+    }
+}
 
 [SupportedOSPlatform("windows")]
 internal static class MfaProvisioning

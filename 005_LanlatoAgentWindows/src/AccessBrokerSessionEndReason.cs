@@ -1,0 +1,3 @@
+namespace Lanlato.Agent.Windows;
+
+public enum AccessBrokerSessionEndReason { ProcessExited, AuthorityExpired, StopRequested }
