@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Lanlato.Agent.Core;
+using Lanlato.Agent.Host;
 using Lanlato.Agent.Store;
 using Lanlato.Agent.Windows;
 using Microsoft.Extensions.DependencyInjection;

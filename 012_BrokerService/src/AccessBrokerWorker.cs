@@ -445,7 +445,7 @@ internal sealed class AccessBrokerWorker : BackgroundService
                     }
                     relay = AccessClientRelayConnectProtocol.Parse(message.Payload, installationId);
                     connectRequest = AccessClientRelayConnectProtocol.ToAuthorityRequest(relay);
-                    AccessGrantResponse relayGrant = await api.GetBrokerGrantStatusAsync(
+                    AccessGrantResponse relayGrant = await api.GetGrantStatusAsync(
                         relay.GrantId,
                         relay.ResourceId,
                         relay.AuthorizationRequest,
@@ -538,8 +538,8 @@ internal sealed class AccessBrokerWorker : BackgroundService
                         new WindowsAccessInteractiveProcessLauncher(relay?.PromptForCredentials ?? false),
                         configuration.WindowsDirectory,
                         configuration.ClientImagePath,
-                        endpointProjection: emergencyProxy,
-                        authorityClock: renewableAuthority);
+                        projection: emergencyProxy,
+                        authority: renewableAuthority);
                     // Continuations run asynchronously, so the launch callback does not continue
                     // this handler on the coordinator's thread.
                     var started = new TaskCompletionSource<AccessInteractiveProcessReceipt>(
@@ -721,7 +721,7 @@ internal sealed class AccessBrokerWorker : BackgroundService
         var udpEndpoints = new WireGuardRelayUdpEndpointCoordinator(tool);
         var directUpgrades = new WireGuardDirectUpgradeCoordinator(tool);
         var udpRunner = new WireGuardRelayUdpSessionCoordinator(
-            new RelayUdpBinder(), udpEndpoints, directUpgradeCoordinator: directUpgrades);
+            new RelayUdpBinder(), udpEndpoints, directUpgrade: directUpgrades);
         var endpoints = new WireGuardRelayEndpointCoordinator(tool);
         var tcpRunner = new WireGuardRelaySessionCoordinator(
             new RelayStreamConnector(), new RelayLoopbackDatagramPumpFactory(), endpoints);
@@ -737,7 +737,7 @@ internal sealed class AccessBrokerWorker : BackgroundService
             selectedConfiguration.AccessTunnelName!,
             selectedConfiguration.AccessWireGuardListenPort,
             new WindowsAccessRouteAdapter(),
-            udpDatagramRunner: udpDatagramRunner);
+            automaticDirect: udpDatagramRunner);
     }
 
     private static AccessConnectionSession CreateClientSession(
