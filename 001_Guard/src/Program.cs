@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using Lanlato.Agent.Core;
 using Lanlato.Agent.Windows;
+using Lanlato.Agent.Guard;
 using System.Security.Cryptography;
 using System.IO;
 
@@ -43,7 +44,7 @@ static int Run(string[] args)
         if (args[0].StartsWith("--migrate-shards-", StringComparison.Ordinal))
         {
             var report = RunShardMigration(config, args[0]);
-            Console.WriteLine(JsonSerializer.Serialize(report));
+            Console.WriteLine(JsonSerializer.Serialize(new { report.Operation, report.BanPairs, report.Applied, report.Failed }));
             return report.Failed == 0 ? 0 : 3;
         }
         // When a shard journal is configured it takes precedence, and the legacy journal is not
@@ -183,7 +184,7 @@ internal partial class Program
                 // Only pending or active, unexpired entries migrate. Removed or expired ones are
                 // left to the legacy guard.
                 var entries = legacy.Read().Values
-                    .Where(entry => entry.State is CleanupState.PendingApply or CleanupState.Active && entry.Lease.ExpiresUtc > now)
+                    .Where(entry => entry.State is CleanupState.Prepared or CleanupState.Applied && entry.Lease.ExpiresUtc > now)
                     .ToArray();
                 var banPairs = entries.GroupBy(entry => entry.Lease.BanId).Select(group => group.Select(entry => entry.Lease).OrderBy(value => value.Protocol).ToArray()).ToArray();
                 // Every pair is validated before any shard apply, so an incomplete pair aborts
