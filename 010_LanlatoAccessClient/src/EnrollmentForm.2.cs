@@ -90,10 +90,8 @@ internal sealed partial class EnrollmentForm : Form
     /// releases them together.
     /// </summary>
     private readonly Container trayComponents = new();
-    private IReadOnlyList<ResourceItem> catalogueItems = Array.Empty<ResourceItem>();
     private readonly HashSet<Guid> resourceProblems = new();
     private PersonalGroupLayout personalGroups = PersonalGroupLayout.Empty();
-    private IReadOnlyList<CatalogueGroup> renderedGroups = Array.Empty<CatalogueGroup>();
 
     internal EnrollmentForm()
     {
@@ -279,7 +277,7 @@ internal sealed partial class EnrollmentForm : Form
         serverSearch.ForeColor = LanlatoBrand.Ink;
         // Each keystroke refilters the list without moving focus, so typing in the search box is
         // not interrupted.
-        serverSearch.TextChanged += (_, _) => ShowMatchingServers(focusFirst: false);
+        serverSearch.TextChanged += (_, _) => ShowMatchingServers(selectFirst: false);
         searchRow.Margin = new Padding(0, 0, 0, 9);
         searchRow.BackColor = LanlatoBrand.Card;
         searchRow.Padding = new Padding(10, 4, 6, 4);

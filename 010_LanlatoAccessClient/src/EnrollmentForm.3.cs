@@ -31,7 +31,7 @@ internal sealed partial class EnrollmentForm : Form
         }
         if (keyData == Keys.Enter && this.selectedServer?.Focused == true)
         {
-            this.ConnectResourceAsync(this.selectedServer.Item, confirmExpiredTransportReset: false);
+            this.ConnectResourceAsync(this.selectedServer.Item, promptForCredentials: false);
             return true;
         }
         if (keyData == Keys.F2 && this.resources.ContainsFocus && this.selectedServer != null)
@@ -60,7 +60,7 @@ internal sealed partial class EnrollmentForm : Form
     private void ConfigureServerList()
     {
         ToolStripItem connect = this.resourceMenu.Items.Add(UiText.Get("Connect"), null,
-            (_, _) => { if (this.selectedServer is ServerCard server) this.ConnectResourceAsync(server.Item, confirmExpiredTransportReset: false); });
+            (_, _) => { if (this.selectedServer is ServerCard server) this.ConnectResourceAsync(server.Item, promptForCredentials: false); });
         // Any active session for the server is disconnected first, so the new connection replaces
         // it instead of being refused as a duplicate.
         ToolStripItem connectAs = this.resourceMenu.Items.Add(UiText.Get("ConnectAsAnotherUser"), null, async (_, _) =>
@@ -69,7 +69,7 @@ internal sealed partial class EnrollmentForm : Form
             ResourceItem resource = server.Item;
             if (this.activeConnections.ContainsKey(resource.Value.ResourceId))
                 await this.DisconnectResourceAsync(resource.Value.ResourceId);
-            await this.ConnectResourceAsync(resource, confirmExpiredTransportReset: true);
+            await this.ConnectResourceAsync(resource, promptForCredentials: true);
         });
         ToolStripItem disconnect = this.resourceMenu.Items.Add(UiText.Get("Disconnect"), null,
             (_, _) => { if (this.selectedServer is ServerCard active) this.DisconnectResourceAsync(active.Item.Value.ResourceId); });
@@ -396,7 +396,7 @@ internal sealed partial class EnrollmentForm : Form
         // With a ready catalogue only the server list reloads. Otherwise the client state is
         // rechecked, or shown again with a catalogue reload when no state has been observed yet.
         if (this.accessCatalogueReady) this.RefreshResourcesClick(sender, e);
-        else if (this.observedState != null) await CheckStateAsync(force: true);
+        else if (this.observedState != null) await CheckDeviceStatusAsync(prepareIfApproved: true);
         else ShowCurrentState(busy: true, refreshCatalogue: true);
     }
 

@@ -7,7 +7,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.ServiceProcess;
 using System.Security.Principal;
 using Lanlato.Access.Core;
 using Lanlato.Agent.Windows;
@@ -51,7 +50,7 @@ internal sealed partial class EnrollmentForm : Form
 				Guid.NewGuid(), connection.ResourceId, connection.RequestId, grantId, leaseId,
 				statusEvidence,
 				stateProofs,
-				ReusableEvidence: true,
+				ReportPath: true,
 				PromptForCredentials: promptForCredentials);
 			var broker = new AccessBrokerWireGuardPipeClient(runtime.InstallationId, runtime.BrokerPeer, current.InstallationId);
 			var relay = await broker.ConnectRelayAsync(relayRequest, operation.Token).ConfigureAwait(true);

@@ -195,7 +195,7 @@ internal sealed partial class EnrollmentForm : Form
     /// async void is required by the event signature.
     /// </summary>
     private async void CheckStateClick(object? sender, EventArgs eventArgs) =>
-        await CheckStateAsync();
+        await CheckDeviceStatusAsync(prepareIfApproved: false);
 
     private async void RotateIdentityClick(object? sender, EventArgs eventArgs)
     {

@@ -208,7 +208,7 @@ internal sealed partial class EnrollmentForm : Form
                 {
                     var card = new ServerCard(item) { ContextMenuStrip = resourceMenu };
                     card.Enter += (_, _) => SelectServer(card);
-                    card.ConnectRequested += async (_, _) => await ConnectResourceAsync(card.Item, rdp: false);
+                    card.ConnectRequested += async (_, _) => await ConnectResourceAsync(card.Item, promptForCredentials: false);
                     card.DisconnectRequested += async (_, _) => await DisconnectResourceAsync(card.Item.Value.ResourceId);
                     if (showHeaders) ConfigureGroupDrag(card, new CatalogueDrag(item.Value.ResourceId, group.Id));
                     resourceRows.RowStyles.Add(new RowStyle(SizeType.AutoSize)); resourceRows.Controls.Add(card, 0, row++); serverCards.Add(card);

@@ -6,7 +6,7 @@ namespace Lanlato.Access.Client;
 
 internal sealed partial class EnrollmentForm : Form
 {
-    private sealed record ResourceItem(AccessCatalogueResourceResponse Value, string? PersonalName)
+    private sealed partial record ResourceItem
     {
         public string Hostname
         {
