@@ -36,7 +36,7 @@ public static class ServiceIdentityPlan
             // its own "NT SERVICE\<Name>" account.
             var expected=service.Name is "LanlatoSupervisor" or "LanlatoAccessBroker"?"LocalSystem":"NT SERVICE\\"+service.Name;
             if(service.Account!=expected)throw new InvalidDataException("Service account does not match the fixed virtual identity.");
-            var role=service.Name=="LanlatoAccessBroker"?"access-broker":service.Name[4..].ToLowerInvariant();
+            var role=service.Name=="LanlatoAccessBroker"?"access-broker":service.Name[7..].ToLowerInvariant();
             if(service.PipeRole!=role&&service.Name!="LanlatoSupervisor")throw new InvalidDataException("Service pipe role mismatch.");
             // Dependencies must be unique, known and not self; this is the only dependency rule
             // applied to Supervisor.

@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.ServiceProcess;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using Lanlato.Agent.Core;
 using Lanlato.Agent.Windows;
 
@@ -10,6 +12,16 @@ internal static class SupervisorRecovery
 {
     private static readonly string[] AllowedServices =
         ["LanlatoCore", "LanlatoStore", "LanlatoCollector", "LanlatoTransport", "LanlatoMfa", "LanlatoAccessBroker"];
+
+    /// <summary>
+    /// The options the runtime writes the lease with: unknown members and missing constructor
+    /// arguments throw.
+    /// </summary>
+    private static readonly JsonSerializerOptions LeaseJson = new()
+    {
+        UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow,
+        RespectRequiredConstructorParameters = true,
+    };
 
     public static string CircuitPath(SupervisorConfig config, WorkerHeartbeat worker)
     {
@@ -129,6 +141,43 @@ internal static class SupervisorRecovery
 
     public static string GapRecoveryMaintenancePath(SupervisorConfig config) =>
         Path.Combine(Path.GetDirectoryName(config.HeartbeatPath)!, "gap-recovery-maintenance.json");
+
+    /// <summary>
+    /// Reads the lease the gap-recovery runtime publishes. A missing file means no maintenance.
+    /// An unreadable, oversized or malformed lease is Invalid, which keeps the Supervisor degraded.
+    /// An expired lease scopes nothing and is not invalid: the runtime removes a lease only after a
+    /// successful recovery and archives an expired one at its next publish, so a failed recovery
+    /// leaves one behind.
+    /// </summary>
+    public static (GapRecoveryMaintenanceLease? Lease, bool Invalid) ReadGapRecoveryMaintenance(
+        SupervisorConfig config, DateTimeOffset nowUtc)
+    {
+        try
+        {
+            using var stream = new FileStream(GapRecoveryMaintenancePath(config), FileMode.Open, FileAccess.Read, FileShare.Read);
+            // The runtime writes at most 4096 bytes, the same bound it reads with.
+            if (stream.Length is < 1 or > 4096)
+            {
+                return (null, true);
+            }
+
+            var lease = GapRecoveryMaintenanceLeasePolicy.ValidateHistorical(
+                JsonSerializer.Deserialize<GapRecoveryMaintenanceLease>(stream, LeaseJson)
+                ?? throw new InvalidDataException("Maintenance lease is empty."));
+            return nowUtc >= lease.ExpiresAtUtc
+                ? (null, false)
+                : (GapRecoveryMaintenanceLeasePolicy.Validate(lease, nowUtc), false);
+        }
+        catch (FileNotFoundException)
+        {
+            return (null, false);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or
+            JsonException or InvalidDataException)
+        {
+            return (null, true);
+        }
+    }
 
     public static TimeSpan Monotonic()
     {

@@ -204,7 +204,7 @@ internal sealed class SupervisorWorker : BackgroundService
                                         }
                                     },
                                     stoppingToken);
-                                if (outcome == SupervisorRecovery.MfaRecoveryOutcome.CircuitOpen)
+                                if (outcome == SupervisorRecovery.MfaRecoveryOutcome.CircuitDenied)
                                 {
                                     publishedState = "recovering";
                                 }
