@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.IO.Pipes;
 using System.Runtime.Versioning;
 using System.Text.Json;
+using Lanlato.Access.BrokerService;
 using Lanlato.Access.Core;
 using Lanlato.Agent.Core;
 using Lanlato.Agent.Windows;
@@ -478,7 +479,7 @@ internal sealed class AccessBrokerWorker : BackgroundService
                     && relay is not null
                         ? new RenewableLeaseDeadline(
                             binding.LeaseId,
-                            initialEpoch: 1,
+                            epoch: 1,
                             binding.ExpiresAt,
                             originalGrantExpiry!.Value)
                         : null;
@@ -754,7 +755,7 @@ internal sealed class AccessBrokerWorker : BackgroundService
         session.ApplyGrant(new AccessGrantResponse(
             binding.GrantId, binding.LeaseId, binding.ResourceId, "active", now,
             originalGrantExpiry ?? binding.ExpiresAt, binding.ExpiresAt, true,
-            binding.RdpEndpoint.Host, binding.RdpEndpoint.Port, DirectEndpoint: null),
+            binding.RdpEndpoint.Host, binding.RdpEndpoint.Port, Direct: null),
             peer.WindowsSessionId, peer.UserSid, now);
         return session;
     }

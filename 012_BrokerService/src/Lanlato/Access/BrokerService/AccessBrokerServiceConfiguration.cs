@@ -96,13 +96,13 @@ internal sealed record AccessBrokerServiceConfiguration(
     }
 
     /// <summary>
-    /// With server enforcement, profiles live beside the journal and reuse the server listen port;
-    /// otherwise they live beside the client configuration with port 0.
+    /// With server enforcement, profiles live beside the journal and never take the server listen
+    /// port; otherwise they live beside the client configuration and no port is reserved.
     /// </summary>
     public AccessClientUserProfiles CreateClientProfiles() => new(
         InstallationId,
         Path.Combine(Path.GetDirectoryName(ServerEnforcementEnabled ? JournalPath : AccessWireGuardConfigurationPath)!, "Profiles"),
-        listenPort: ServerEnforcementEnabled ? AccessWireGuardListenPort : 0);
+        reservedHostPort: ServerEnforcementEnabled ? AccessWireGuardListenPort : 0);
 
     public async Task StopClientTunnelsAsync()
     {
