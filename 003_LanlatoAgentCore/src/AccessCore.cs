@@ -42,6 +42,6 @@ public interface IAccessCoreBoundary
     Task<AccessLocalLease> PrepareEffectAsync(AccessEnforcementIntent intent, DateTimeOffset nowUtc, CancellationToken cancellation);
     Task<bool> ExecuteAndVerifyEffectAsync(AccessEnforcementIntent intent, CancellationToken cancellation);
     Task CompleteEffectAsync(AccessEnforcementIntent intent, DateTimeOffset nowUtc, CancellationToken cancellation);
-    Task EnqueueAcknowledgementAsync(long batchSequence, AgentV3AccessPolicy policy, string status, string errorCode, DateTimeOffset nowUtc, CancellationToken cancellation);
+    Task EnqueueAcknowledgementAsync(long batchSequence, AgentV3AccessPolicy policy, string status, string? errorCode, DateTimeOffset nowUtc, CancellationToken cancellation);
     Task CompleteBatchAsync(long sequence, CancellationToken cancellation);
 }

@@ -206,7 +206,7 @@ public static class AccessStorePipeClient
         long batchSequence,
         AgentV3AccessPolicy policy,
         string status,
-        string errorCode,
+        string? errorCode,
         DateTimeOffset nowUtc,
         CancellationToken cancellation)
     {
