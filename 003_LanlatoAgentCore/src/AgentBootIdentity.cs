@@ -18,13 +18,5 @@ public static class AgentBootIdentity
     /// the same id, and a new boot (a higher counter) gives a new one.
     /// </summary>
     public static Guid Derive(Guid installationId, long bootCounter)
-    {
-        if (installationId == Guid.Empty) throw new ArgumentException("Installation id required.", nameof(installationId));
-        ArgumentOutOfRangeException.ThrowIfNegative(bootCounter);
-        var identity = Encoding.ASCII.GetBytes(string.Create(CultureInfo.InvariantCulture, $"{installationId:D}\0{bootCounter}"));
-        var input = new byte[Domain.Length + identity.Length];
-        Domain.CopyTo(input, 0);
-        identity.CopyTo(input, Domain.Length);
-        return new Guid(SHA256.HashData(input).AsSpan(0, 16));
-    }
+        => new(SHA256.HashData([.. Domain, .. Encoding.ASCII.GetBytes(string.Create(CultureInfo.InvariantCulture, $"{installationId:D}\0{bootCounter}"))]).AsSpan(0, 16));
 }

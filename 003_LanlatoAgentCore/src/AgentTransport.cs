@@ -55,7 +55,7 @@ public static class AgentV3Trust
     /// the size of a PS256 signature from a 3072-bit key, so any other length is refused before
     /// decoding.
     /// </summary>
-    static bool TryBase64Url(string encoded,out byte[] bytes){bytes=[];if(encoded.Length!=512||encoded.Any(c=>!char.IsAsciiLetterOrDigit(c)&&c!='-'&&c!='_'))return false;try{bytes=Convert.FromBase64String(encoded.Replace('-','+').Replace('_','/'));return true;}catch(FormatException){return false;}}
+    internal static bool TryBase64Url(string encoded,out byte[] bytes){bytes=[];if(encoded.Length!=512||encoded.Any(c=>!char.IsAsciiLetterOrDigit(c)&&c!='-'&&c!='_'))return false;try{bytes=Convert.FromBase64String(encoded.Replace('-','+').Replace('_','/'));return true;}catch(FormatException){return false;}}
 }
 public sealed record AgentV3EnrollmentRequest(string InstallKey,Guid InstallationId,string Hostname,string Version,string OsVersion,string DeviceClass,string[] LocalIps);
 public sealed record AgentV3Component(string Name,string State,DateTimeOffset? ProgressAt,string ErrorCode);

@@ -27,12 +27,10 @@ public sealed record AgentV3UpdatePackage(
             version < new System.Version(3, 0) ||
             Url is null || !Url.IsAbsoluteUri || Url.Scheme != Uri.UriSchemeHttps ||
             Url.UserInfo.Length != 0 || Url.Fragment.Length != 0 || Url.OriginalString.Length > 2048 ||
-            !IsHex(Sha256) || !IsHex(PublisherThumbprint) ||
+            !InstallerContract.IsHex(Sha256, 64) || !InstallerContract.IsHex(PublisherThumbprint, 64) ||
             SizeBytes is < 1 or > MaximumSizeBytes)
             throw new InvalidDataException("Agent update package rejected.");
     }
-
-    private static bool IsHex(string? value) => value is { Length: 64 } && value.All(Uri.IsHexDigit);
 }
 
 /// <summary>

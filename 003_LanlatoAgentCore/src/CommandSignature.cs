@@ -38,8 +38,9 @@ public static class CommandSignature
 
     /// <summary>
     /// True only if the object carries a top-level "signature" string, unpadded base64url of
-    /// exactly the key's size, that is a valid RSA-PSS SHA-256 signature over the canonical form of
-    /// the object without that member. Non-strict JSON and malformed signatures give false.
+    /// 384 bytes (an RSA-3072 signature, the only key size callers admit), that is a valid RSA-PSS
+    /// SHA-256 signature over the canonical form of the object without that member. Non-strict
+    /// JSON and malformed signatures give false.
     /// </summary>
     public static bool Verify(ReadOnlySpan<byte> signedJson, RSA publicKey)
     {
@@ -56,7 +57,7 @@ public static class CommandSignature
             canonical = Write(document.RootElement, SignatureProperty);
         }
         catch (JsonException) { return false; }
-        if (!TryBase64Url(encoded, publicKey.KeySize / 8, out var bytes)) return false;
+        if (encoded is null || !AgentV3Trust.TryBase64Url(encoded, out var bytes)) return false;
         try
         {
             return publicKey.VerifyData(canonical, bytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
@@ -66,7 +67,6 @@ public static class CommandSignature
 
     private static byte[] Write(JsonElement root, string? skipTopLevel)
     {
-        if (root.ValueKind != JsonValueKind.Object) throw new JsonException("Root must be an object.");
         var output = new MemoryStream();
         WriteObject(output, root, skipTopLevel);
         return output.ToArray();
@@ -140,18 +140,4 @@ public static class CommandSignature
     }
 
     private static void WriteAscii(MemoryStream output, string value) => output.Write(Encoding.ASCII.GetBytes(value));
-
-    /// <summary>Unpadded base64url of exactly the expected byte count; anything else is refused.</summary>
-    private static bool TryBase64Url(string? encoded, int expectedBytes, out byte[] bytes)
-    {
-        bytes = [];
-        if (encoded is null || expectedBytes < 1 || encoded.Length != (expectedBytes * 8 + 5) / 6 ||
-            encoded.Any(c => !char.IsAsciiLetterOrDigit(c) && c != '-' && c != '_'))
-            return false;
-        var padded = encoded.Replace('-', '+').Replace('_', '/');
-        padded = padded.PadRight(padded.Length + (4 - padded.Length % 4) % 4, '=');
-        try { bytes = Convert.FromBase64String(padded); }
-        catch (FormatException) { return false; }
-        return bytes.Length == expectedBytes;
-    }
 }

@@ -58,7 +58,7 @@ public sealed class ComponentCircuit
         RequireUtc(utc);
         var probes = snapshot.FailedProbesUtc ?? throw new InvalidDataException("Circuit probe history missing.");
         var consistent = Enum.IsDefined(snapshot.Mode) &&
-            snapshot.ConsecutiveFailures is >= 0 and <= 1_000_000 &&
+            snapshot.ConsecutiveFailures >= 0 &&
             probes.Length <= LatchFailedProbes &&
             probes.All(value => value.Offset == TimeSpan.Zero) &&
             probes.Zip(probes.Skip(1)).All(pair => pair.First <= pair.Second) &&
@@ -87,7 +87,6 @@ public sealed class ComponentCircuit
     /// <summary>Paused → Probe once the retry time has come (monotonic); false in every other case.</summary>
     public bool TryStartProbe(DateTimeOffset utc, TimeSpan monotonic)
     {
-        RequireUtc(utc);
         if (mode != CircuitMode.Paused || monotonic < retryAfterMonotonic) return false;
         mode = CircuitMode.Probe;
         retryAfterUtc = null;
@@ -114,7 +113,7 @@ public sealed class ComponentCircuit
     {
         RequireUtc(utc);
         if (mode == CircuitMode.LatchedDegraded) return;
-        if (consecutiveFailures < int.MaxValue) consecutiveFailures++;
+        consecutiveFailures++;
         // Probes stamped after utc (a clock set back) are kept, so a clock change cannot clear them.
         failedProbesUtc.RemoveAll(value => value <= utc - ProbeWindow);
         if (mode == CircuitMode.Probe)
@@ -147,7 +146,6 @@ public sealed class ComponentCircuit
         mode = CircuitMode.Closed;
         consecutiveFailures = 0;
         retryAfterUtc = null;
-        retryAfterMonotonic = TimeSpan.Zero;
         failedProbesUtc.Clear();
     }
 

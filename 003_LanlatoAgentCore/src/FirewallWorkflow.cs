@@ -140,8 +140,6 @@ public sealed record FirewallShardKey(
     {
         ArgumentNullException.ThrowIfNull(address);
         if (shardKey.Length != 32) throw new ArgumentException("256-bit shard key required.", nameof(shardKey));
-        if (endpointId == Guid.Empty || protocol is not (6 or 17))
-            throw new InvalidDataException("Invalid firewall shard bucket input.");
         Span<byte> data = stackalloc byte[16 + 1 + 16];
         endpointId.TryWriteBytes(data, bigEndian: true, out _);
         data[16] = (byte)protocol;

@@ -32,5 +32,5 @@ public static class InstallerContract {
         if(!resolved.StartsWith(normalizedRoot,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Package path escapes root.");
         return resolved;
     }
-    static bool IsHex(string value,int length)=>value is not null&&value.Length==length&&value.All(Uri.IsHexDigit);
+    internal static bool IsHex(string value,int length)=>value is not null&&value.Length==length&&value.All(Uri.IsHexDigit);
 }

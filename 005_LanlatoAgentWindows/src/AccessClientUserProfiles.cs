@@ -132,7 +132,7 @@ public sealed class AccessClientUserProfiles
         // id. A copied or renamed file is rejected.
         if (profile.SchemaVersion != 1 || profile.MachineInstallationId != machine ||
             profile.InstallationId != AccessClientUserIdentity.InstallationId(machine, profile.SubjectSid) ||
-            profile.TunnelName != "LanlatoAccess-" + profile.InstallationId.ToString("N")[..17] ||
+            profile.TunnelName != AccessClientUserIdentity.TunnelName(profile.InstallationId) ||
             profile.ListenPort is < 49152 or > 65535 ||
             profile.ListenPort == reservedHostPort ||
             Path.GetFileName(path) != profile.InstallationId.ToString("N") + ".json")

@@ -321,7 +321,7 @@ public static class AccessStorePipeClient
     /// exactly one request and read exactly one reply. Every frame gets a 2-second timeout and a
     /// 131,072-byte cap.
     /// </summary>
-    private static async Task<JsonElement> ExchangeAsync(
+    public static async Task<JsonElement> ExchangeAsync(
         Guid installationId,
         ExpectedPipePeer expectedStore,
         string role,
@@ -360,7 +360,7 @@ public static class AccessStorePipeClient
         return message.Payload.Clone();
     }
 
-    private static void ValidateEnvelope(
+    public static void ValidateEnvelope(
         JsonElement value,
         ServerScope scope,
         Guid requestId,

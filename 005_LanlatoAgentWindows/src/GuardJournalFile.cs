@@ -21,11 +21,7 @@ internal static class GuardJournalFile
     /// Each journal kind gets its own key derived from the cleanup key, so one kind cannot be
     /// passed off as the other and no tag doubles as a rule's metadata HMAC.
     /// </summary>
-    internal static byte[] DeriveKey(byte[] cleanupKey, ReadOnlySpan<byte> label)
-    {
-        if (cleanupKey.Length != 32) throw new ArgumentException("256-bit cleanup key required.");
-        return HMACSHA256.HashData(cleanupKey, label);
-    }
+    internal static byte[] DeriveKey(byte[] cleanupKey, ReadOnlySpan<byte> label) => HMACSHA256.HashData(cleanupKey, label);
 
     internal static T Read<T>(string path, byte[] journalKey)
     {

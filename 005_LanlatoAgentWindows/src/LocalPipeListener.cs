@@ -16,12 +16,7 @@ public static class LocalPipeListener
     /// The one name scheme both ends use, e.g. Lanlato.{installation}.store. The credential
     /// provider opens the "mfa" pipe by this name too.
     /// </summary>
-    internal static string PipeName(Guid installationId, string role)
-    {
-        if (installationId == Guid.Empty || string.IsNullOrWhiteSpace(role))
-            throw new ArgumentException("Local pipe installation and role are required.");
-        return $"Lanlato.{installationId:D}.{role}";
-    }
+    internal static string PipeName(Guid installationId, string role) => $"Lanlato.{installationId:D}.{role}";
 
     /// <summary>
     /// Without client SIDs only LocalSystem may connect (LogonUI for the "mfa" pipe).

@@ -54,9 +54,7 @@ public static class PipePeerIdentity
     [SupportedOSPlatform("windows")]
     public static ExpectedPipePeer VerifyClient(NamedPipeServerStream pipe, params ExpectedPipePeer[] allowed)
     {
-        if (!Native.GetNamedPipeClientProcessId(pipe.SafePipeHandle, out uint processId))
-            throw new Win32Exception(Marshal.GetLastWin32Error());
-        var peer = Inspect(processId);
+        var peer = Client(pipe);
         return allowed.FirstOrDefault(expected => Matches(expected, peer))
             ?? throw new UnauthorizedAccessException("Local pipe client identity rejected.");
     }
@@ -64,9 +62,7 @@ public static class PipePeerIdentity
     [SupportedOSPlatform("windows")]
     public static VerifiedPipePeer VerifyRuntimeClient(NamedPipeServerStream pipe, string exactImagePath, string requiredUserSid)
     {
-        if (!Native.GetNamedPipeClientProcessId(pipe.SafePipeHandle, out uint processId))
-            throw new Win32Exception(Marshal.GetLastWin32Error());
-        var peer = Inspect(processId);
+        var peer = Client(pipe);
         if (!string.Equals(peer.ImagePath, exactImagePath, StringComparison.OrdinalIgnoreCase)
             || !string.Equals(peer.UserSid, requiredUserSid, StringComparison.OrdinalIgnoreCase))
             throw new UnauthorizedAccessException("Local pipe runtime client rejected.");
@@ -79,9 +75,7 @@ public static class PipePeerIdentity
     [SupportedOSPlatform("windows")]
     public static VerifiedInteractivePipePeer VerifyInteractiveClient(NamedPipeServerStream pipe, string expectedClientImagePath)
     {
-        if (!Native.GetNamedPipeClientProcessId(pipe.SafePipeHandle, out uint processId))
-            throw new Win32Exception(Marshal.GetLastWin32Error());
-        var peer = Inspect(processId);
+        var peer = Client(pipe);
         if (!string.Equals(peer.ImagePath, expectedClientImagePath, StringComparison.OrdinalIgnoreCase)
             || peer.UserSid is null || peer.WindowsSessionId <= 0)
             throw new UnauthorizedAccessException("Local pipe interactive client rejected.");
@@ -98,6 +92,14 @@ public static class PipePeerIdentity
             throw new Win32Exception(Marshal.GetLastWin32Error());
         if (!Matches(expected, Inspect(processId)))
             throw new UnauthorizedAccessException("Local pipe server identity rejected.");
+    }
+
+    [SupportedOSPlatform("windows")]
+    private static PeerProcess Client(NamedPipeServerStream pipe)
+    {
+        if (!Native.GetNamedPipeClientProcessId(pipe.SafePipeHandle, out uint processId))
+            throw new Win32Exception(Marshal.GetLastWin32Error());
+        return Inspect(processId);
     }
 
     private sealed record PeerProcess(int ProcessId, string ImagePath, long CreationTimeUtcTicks, int WindowsSessionId, string? UserSid, string[] Sids);

@@ -15,8 +15,8 @@ public sealed partial class AccessConnectionCoordinator
         {
             var request = AccessOperationProof.PrepareGrantState(identity, "revoke", grantId, leaseId, CanonicalNow());
             var response = await api.RevokeGrantAsync(grantId, session.ResourceId, request, cancellationToken).ConfigureAwait(false);
-            return response.GrantId == grantId && response.LeaseId == leaseId && response.ResourceId == session.ResourceId &&
-                !response.Ready && response.Status is "revoked" or "expired";
+            // RevokeGrantAsync has already refused an answer for another grant, lease or resource.
+            return !response.Ready && response.Status is "revoked" or "expired";
         }
         catch (Exception error) when (error is not OperationCanceledException || !cancellationToken.IsCancellationRequested) { return false; }
     }

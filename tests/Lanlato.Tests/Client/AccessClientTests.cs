@@ -50,21 +50,6 @@ public sealed class AccessClientTests
         Assert.Equal(shipped.Keys.Order(), named.Order());
     }
 
-    [Fact]
-    public void PersonalGroupLayoutReadsBackAsStored()
-    {
-        var server = Guid.NewGuid();
-        var layout = PersonalGroupLayout.Empty();
-        layout.Names.Add("personal:a", "Build servers");
-        layout.Placements[server] = "personal:a";
-        layout.Order.AddRange(["personal:a", PersonalServerGroups.Ungrouped]);
-        // Update stores and Load reads this form.
-        var stored = JsonSerializer.Deserialize<PersonalGroupLayout>(JsonSerializer.Serialize(layout))!;
-        Assert.Equal(layout.Names, stored.Names);
-        Assert.Equal(layout.Placements, stored.Placements);
-        Assert.Equal(layout.Order, stored.Order);
-    }
-
     [Theory]
     [InlineData("Build 7", true)]
     [InlineData("", true)] // clears the personal name

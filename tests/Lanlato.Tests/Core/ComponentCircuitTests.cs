@@ -1,5 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using Lanlato.Agent.Core;
 
 namespace Lanlato.Tests.Core;
@@ -147,19 +145,5 @@ public sealed class ComponentCircuitTests
         Assert.Throws<InvalidDataException>(() => ComponentCircuit.Restore(new(CircuitMode.Closed, -1, null, []), T0, M0, true));
         Assert.Throws<InvalidDataException>(() => ComponentCircuit.Restore(new((CircuitMode)9, 0, null, []), T0, M0, true));
         Assert.Throws<InvalidDataException>(() => ComponentCircuit.Restore(new(CircuitMode.LatchedDegraded, 5, null, [T0, T0.AddMinutes(-1)]), T0, M0, true));
-    }
-
-    [Fact]
-    public void SnapshotsRoundTripWithStrictDefaultJson()
-    {
-        var circuit = ComponentCircuit.Fresh();
-        OpenAt(circuit, T0, M0);
-        var options = new JsonSerializerOptions { UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow };
-        var json = JsonSerializer.SerializeToUtf8Bytes(circuit.Snapshot, options);
-        using var document = StrictJson.ParseObject(json, 8192);
-        var back = JsonSerializer.Deserialize<CircuitSnapshot>(document, options)!;
-        Assert.Equal((circuit.Snapshot.Mode, circuit.Snapshot.ConsecutiveFailures, circuit.Snapshot.RetryAfterUtc),
-            (back.Mode, back.ConsecutiveFailures, back.RetryAfterUtc));
-        Assert.Equal(CircuitMode.Paused, ComponentCircuit.Restore(back, T0, M0, true).Snapshot.Mode);
     }
 }

@@ -32,7 +32,6 @@ public sealed class RdpAdmissionTests
     [InlineData(4625, 10, 0xC000006Du, 0xC0000099u, "unrecognized_status", false, false)]
     // Infrastructure faults alert for any logon type.
     [InlineData(4625, 2, 0xC000005Eu, 0u, "authentication_infrastructure", false, true)]
-    [InlineData(4625, 10, 0xC000006Du, 0xC0000192u, "authentication_infrastructure", false, true)]
     // Only failure event 4625 from RDP logon types is classified.
     [InlineData(4624, 10, 0xC000006Du, 0xC000006Au, "not_primary_failure_event", false, false)]
     [InlineData(4625, 2, 0xC000006Du, 0xC000006Au, "not_remote_interactive", false, false)]

@@ -63,6 +63,8 @@ public sealed class GuardFirewallTests : IDisposable
             Assert.Equal((2, 0), (result.RemovedRules, result.FailedRuleIds.Length));
             Assert.Empty(firewall.Rules);
             Assert.Empty(coordinator.ExportCurrentLeases());
+            // Only each shard key's newest transition stays: the two Removes replaced the two Adds.
+            Assert.All(journal.Read().Values, entry => Assert.Equal(FirewallShardTransitionKind.Remove, entry.Transition.Kind));
         }
     }
 

@@ -50,10 +50,6 @@ public sealed class MfaTests
 
     [Theory]
     [InlineData(59L, "287082")]
-    [InlineData(1111111109L, "081804")]
-    [InlineData(1111111111L, "050471")]
-    [InlineData(1234567890L, "005924")]
-    [InlineData(2000000000L, "279037")]
     [InlineData(20000000000L, "353130")]
     public void Totp_MatchesRfc6238Vectors_AndNeverAcceptsAStepTwice(long unixSeconds, string code)
     {

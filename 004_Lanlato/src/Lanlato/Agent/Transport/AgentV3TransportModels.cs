@@ -15,10 +15,7 @@ internal sealed record MfaProvisioningDownload(
 /// separable from other HTTP errors.
 /// </summary>
 internal sealed class AgentV3AuthenticationException(int statusCode)
-    : Exception("Agent v3 endpoint refused the credentials: " + statusCode)
-{
-    public int StatusCode { get; } = statusCode;
-}
+    : Exception("Agent v3 endpoint refused the credentials: " + statusCode);
 
 /// <summary>
 /// One self-diagnostic report, sent snake_case inside {installation_id, agent_epoch, events}.
