@@ -47,9 +47,10 @@ internal sealed class TransportWorker : BackgroundService
         this.logger = logger;
         this.local = local;
         // One client for the process: resource samples are pipelined through its state, and its
-        // base path stays the configured one.
+        // base path stays the configured one. The Supervisor writes its Windows observations beside
+        // the heartbeat files, where the heartbeat reads them.
         api = new AgentV3ApiClient(
-            http, config.ApiBaseUrl, null, config.WindowsUpdateInstallEnabled, config.CollectionNotBeforeUtc);
+            http, config.ApiBaseUrl, Path.GetDirectoryName(config.HeartbeatPath), config.WindowsUpdateInstallEnabled, config.CollectionNotBeforeUtc);
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
