@@ -270,7 +270,7 @@ public static class AccessStorePipeClient
             server_id = scope.ServerId,
             request_id = requestId,
             operation = "access.ack_complete",
-            acknowledgement_id = acknowledgementId,
+            ack_id = acknowledgementId,
             policy_digest = policyDigest
         });
         JsonElement response = await ExchangeAsync(
@@ -316,6 +316,11 @@ public static class AccessStorePipeClient
         return new AccessStoreSnapshot(pending, leases, sequence);
     }
 
+    // The verified connection to the Store; the tests put an unverified Store end here.
+    internal static Func<Guid, ExpectedPipePeer, CancellationToken, Task<Stream>> ConnectStore =
+        async (installationId, expectedStore, cancellation) => await LocalPipeClient.ConnectAsync(
+            installationId, "store", expectedStore, cancellation, false).ConfigureAwait(false);
+
     /// <summary>
     /// The handshake has to finish first: write the hello, read and verify its ack, then send
     /// exactly one request and read exactly one reply. Every frame gets a 2-second timeout and a
@@ -329,8 +334,7 @@ public static class AccessStorePipeClient
         JsonElement payload,
         CancellationToken cancellation)
     {
-        using NamedPipeClientStream pipe = await LocalPipeClient.ConnectAsync(
-            installationId, "store", expectedStore, cancellation, false).ConfigureAwait(false);
+        using Stream pipe = await ConnectStore(installationId, expectedStore, cancellation).ConfigureAwait(false);
         IpcHello hello = IpcSession.Hello(role);
         await IpcFrame.WriteAsync(
             pipe, JsonSerializer.SerializeToUtf8Bytes(hello), TimeSpan.FromSeconds(2), 131_072, cancellation).ConfigureAwait(false);

@@ -1,5 +1,7 @@
+using System.IO.Pipes;
 using System.Text.Json;
 using Lanlato.Agent.Core;
+using Lanlato.Agent.Windows;
 
 namespace Lanlato.Tests.StoreHost;
 
@@ -25,6 +27,60 @@ public sealed class StoreHostTests
         var context = new IpcDispatchContext(role, Scope, Guid.NewGuid(), 1, 1);
         if (allowed) Assert.Equal(type, IpcDispatcher.Authorize(context, message).Type);
         else Assert.Throws<UnauthorizedAccessException>(() => IpcDispatcher.Authorize(context, message));
+    }
+
+    // Every request the Store pipe clients build passes the Store's dispatcher for the role the client claims.
+    [Fact]
+    public async Task Store_pipe_clients_send_only_fields_the_store_accepts()
+    {
+        var refused = new List<string>();
+        var served = new List<string>();
+        AccessStorePipeClient.ConnectStore = async (_, _, cancellation) =>
+        {
+            string name = "lanlato-test-" + Guid.NewGuid().ToString("N");
+            var server = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            _ = Task.Run(async () =>
+            {
+                await using var _ = server;
+                await server.WaitForConnectionAsync(cancellation);
+                using var helloFrame = await IpcFrame.ReadAsync(server, TimeSpan.FromSeconds(2), 131_072, cancellation);
+                var hello = helloFrame.RootElement.Deserialize<IpcHello>(IpcSession.JsonOptions)!;
+                await IpcFrame.WriteAsync(server, JsonSerializer.SerializeToUtf8Bytes(IpcSession.Accept(hello, hello.Role)), TimeSpan.FromSeconds(2), 131_072, cancellation);
+                using var frame = await IpcFrame.ReadAsync(server, TimeSpan.FromSeconds(2), 131_072, cancellation);
+                var message = frame.RootElement.Deserialize<IpcMessage>(IpcSession.JsonOptions)!;
+                try { IpcDispatcher.Authorize(new IpcDispatchContext(hello.Role, Scope, Guid.NewGuid(), 1, 1), message); }
+                catch (Exception exception) { lock (refused) refused.Add($"{hello.Role} {message.Type}: {exception.Message}"); }
+                lock (served) served.Add(message.Type);
+            }, cancellation);
+            var client = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous);
+            await client.ConnectAsync(5000, cancellation);
+            return client;
+        };
+        var store = new ExpectedPipePeer(@"C:\Lanlato\Lanlato.Agent.Host.exe", "S-1-5-80-1");
+        var installation = Guid.NewGuid();
+        var now = DateTimeOffset.UtcNow;
+        var checkpoint = new CollectorCheckpoint(Guid.NewGuid(), 1, new string('a', 64));
+        var pending = new PendingCollectorTransaction(Guid.NewGuid(), new CollectedBatch(checkpoint, checkpoint, [], false, "tail"));
+        Func<Task>[] requests =
+        [
+            () => AccessStorePipeClient.StageFromTransportAsync(installation, store, Scope, null!, now, default),
+            () => AccessStorePipeClient.ReadForTransportAsync(installation, store, Scope, default),
+            () => AccessStorePipeClient.StageRelayFromTransportAsync(installation, store, Scope, null!, now, default),
+            () => AccessStorePipeClient.ReadAcknowledgementsForTransportAsync(installation, store, Scope, 8, default),
+            () => AccessStorePipeClient.CompleteAcknowledgementFromTransportAsync(installation, store, Scope, Guid.NewGuid(), "digest", default),
+            () => AccessStorePipeClient.ClaimRelayFromCoreAsync(installation, store, Scope, now, 4, default),
+            () => AccessStorePipeClient.ReadForCoreAsync(installation, store, Scope, default),
+            () => AccessStorePipeClient.PrepareFromCoreAsync(installation, store, Scope, null!, now, default),
+            () => AccessStorePipeClient.CompleteEffectFromCoreAsync(installation, store, Scope, Guid.NewGuid(), "digest", "applied", now, default),
+            () => AccessStorePipeClient.CompleteBatchFromCoreAsync(installation, store, Scope, 1, default),
+            () => AccessStorePipeClient.EnqueueAcknowledgementFromCoreAsync(installation, store, Scope, 1, null!, "applied", null, now, default),
+            () => CollectorStorePipeClient.ReadCheckpointAsync(installation, store, Scope, default),
+            () => CollectorStorePipeClient.IngestAsync(installation, store, Scope, pending, now, default),
+        ];
+        // The fake Store answers nothing, so each client fails once its request is out.
+        foreach (var request in requests) await Assert.ThrowsAnyAsync<Exception>(request);
+        Assert.Equal(requests.Length, served.Count);
+        Assert.Empty(refused);
     }
 
     // IPC settings bind only with an installation id: then the owner SID and at most 8 clients are
