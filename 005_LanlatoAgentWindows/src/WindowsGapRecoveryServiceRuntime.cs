@@ -31,14 +31,17 @@ public sealed partial class WindowsGapRecoveryServiceRuntime : IGapRecoveryServi
     /// </summary>
     private readonly Dictionary<string, DateTimeOffset> starts = new(StringComparer.Ordinal);
 
+    // The Supervisor reads the lease beside its health file.
+    internal static string LeasePath(string supervisorHealthPath) =>
+        Path.Combine(Path.GetDirectoryName(supervisorHealthPath)!, "gap-recovery-maintenance.json");
+
     public WindowsGapRecoveryServiceRuntime(string protectedDataRoot, string supervisorHealthPath,
         IReadOnlyDictionary<string, string> workerHeartbeats)
     {
         if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("Windows is required.");
         dataRoot = RequireProtectedRoot(protectedDataRoot);
         this.supervisorHealthPath = RequireBelowRoot(dataRoot, supervisorHealthPath, mustExist: false);
-        leasePath = RequireBelowRoot(dataRoot, Path.Combine(Path.GetDirectoryName(this.supervisorHealthPath)!,
-            "gap-recovery-maintenance.json"), mustExist: false);
+        leasePath = RequireBelowRoot(dataRoot, LeasePath(this.supervisorHealthPath), mustExist: false);
         progressPath = RequireBelowRoot(dataRoot, Path.Combine(Path.GetDirectoryName(this.supervisorHealthPath)!,
                 "gap-recovery-progress.json"), mustExist: false);
         if (workerHeartbeats.Count != 2 ||

@@ -143,13 +143,14 @@ public sealed class SupervisorRecoveryTests : IDisposable
     [InlineData("expired", false, false)]
     public void GapRecoveryMaintenanceLeaseIsReadAsTheRuntimeWroteIt(string lease, bool covers, bool invalid)
     {
-        var config = Config("LanlatoStore");
+        // The health file stands in another folder than the heartbeat, as SupervisorConfig.Load allows.
+        var config = Config("LanlatoStore") with { HealthPath = Path.Combine(Directory.CreateDirectory(Path.Combine(root, "health")).FullName, "health.json") };
         var now = DateTimeOffset.UtcNow;
         GapRecoveryMaintenanceLease Lease(DateTimeOffset issued, params string[] services) =>
             new(1, Guid.NewGuid(), new string('a', 64), services, issued, issued.AddMinutes(7));
         string[] exact = ["LanlatoCollector", "LanlatoStore"];
         if (lease != "missing")
-            File.WriteAllText(SupervisorRecovery.GapRecoveryMaintenancePath(config), lease switch
+            File.WriteAllText(WindowsGapRecoveryServiceRuntime.LeasePath(config.HealthPath), lease switch
             {
                 "valid" => JsonSerializer.Serialize(Lease(now.AddMinutes(-1), exact)),
                 "malformed" => "{",
