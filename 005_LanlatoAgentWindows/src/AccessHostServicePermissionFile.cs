@@ -1,4 +1,5 @@
 using Lanlato.Agent.Core;
+using System.Text;
 
 namespace Lanlato.Agent.Windows;
 
@@ -30,4 +31,11 @@ public static class AccessHostServicePermissionFile
             return AccessHostServicePermissions.Denied;
         }
     }
+
+    /// <summary>
+    /// The --server-admin window's save: a temporary sibling then a move, so a reader sees the old
+    /// record or the new one whole. Only a test gives another path.
+    /// </summary>
+    public static Task WriteAsync(AccessHostServicePermissions permissions, string? path = null) =>
+        AtomicTextFile.WriteAsync(path ?? Path, Encoding.UTF8.GetString(permissions.Serialize()), CancellationToken.None);
 }

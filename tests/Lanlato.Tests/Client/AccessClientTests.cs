@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Lanlato.Access.Client;
+using Lanlato.Agent.Core;
 using Lanlato.Agent.Windows;
 
 namespace Lanlato.Tests.Client;
@@ -105,5 +106,23 @@ public sealed class AccessClientTests
         File.WriteAllText(path, record.Replace("{id}", id.ToString()).Replace("{other}", Guid.NewGuid().ToString()));
         try { Assert.Throws<InvalidDataException>(() => AccessClientSetupEnrollment.Load(path, id)); }
         finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public async Task TheAdminWindowsSaveReplacesTheHostServiceChoiceAndARefusedWinRmConsentIsNotPermitted()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        var path = Path.Combine(folder, "access-host-services.json");
+        try
+        {
+            // The folder is created by the first save; the second replaces the record.
+            await AccessHostServicePermissionFile.WriteAsync(new(true, true), path);
+            await AccessHostServicePermissionFile.WriteAsync(new(true, false), path);
+            var saved = AccessHostServicePermissions.Parse(File.ReadAllBytes(path));
+            Assert.Equal(new AccessHostServicePermissions(true, false), saved);
+            Assert.Single(Directory.GetFiles(folder));
+            Assert.Equal(AccessHostWinRmStatus.NotPermitted, AccessHostWinRmDiagnostics.Evaluate(saved.WinRmHttpsAllowed, true, true));
+        }
+        finally { Directory.Delete(folder, true); }
     }
 }
