@@ -43,5 +43,12 @@ public sealed record AgentV3Credentials(
     long AccessAcknowledgementSequence = 0,
     long AccessResourceBindingSequence = 0,
     long AccessResourceBindingEpoch = 0,
-    Guid? AccessResourceId = null
+    Guid? AccessResourceId = null,
+    AgentV3RunningCommand[]? RunningCommands = null
 );
+
+/// <summary>
+/// A command the Supervisor answered as not final, kept with its signed form and the last result
+/// sequence sent for it, so a later pass hands it on again.
+/// </summary>
+public sealed record AgentV3RunningCommand(Guid CommandId, System.Text.Json.JsonElement SignedCommand, long ResultSeq);

@@ -44,10 +44,10 @@ internal static class PortalAgentUpdate
                 return new AgentV3UpdateProgress("failed", DateTimeOffset.UtcNow, "E_AGENT_UPDATE_DOWNLOAD_FAILED");
             }
             try { Stage(archive, package); }
-            // A package without its manifest or key, or with a manifest that names bad paths, is
-            // refused like a badly signed one.
+            // A package without its manifest or key, with an entry that cannot be extracted, or with
+            // a manifest that names bad paths, is refused like a badly signed one.
             catch (Exception exception) when (exception is InvalidDataException or UnauthorizedAccessException or
-                JsonException or CryptographicException or ArgumentException or FileNotFoundException)
+                JsonException or CryptographicException or ArgumentException or IOException)
             {
                 return new AgentV3UpdateProgress("rejected", DateTimeOffset.UtcNow, "E_AGENT_UPDATE_PACKAGE_REJECTED");
             }

@@ -15,39 +15,52 @@ public sealed class TransportWorkerTests
 {
     private static readonly Guid Installation = Guid.NewGuid(), Organization = Guid.NewGuid(), Server = Guid.NewGuid();
 
-    [Fact]
-    public async Task FirstCycle_EnrolsBeatsDeliversSpoolAndHandsVerifiedCommandToSupervisor()
+    /// <summary>
+    /// A first start: the portal, with one signed windows.update.check in its first command batch,
+    /// and the Store's outbox holding one event, written as LocalProtectionQueue writes it.
+    /// </summary>
+    private static (string Folder, HttpListener Listener, TransportConfiguration Config, Guid CommandId, Guid OutboxId,
+        List<(string Route, string? Authorization, JsonElement Body)> Requests) StartPortal()
     {
         var folder = Directory.CreateTempSubdirectory("lanlato-transport-").FullName;
         using RSA rootA = RSA.Create(3072), rootB = RSA.Create(3072), commandKey = RSA.Create(3072);
         var port = FreePort();
-        using var listener = new HttpListener();
+        var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
+        var spool = Directory.CreateDirectory(Path.Combine(folder, "spool")).FullName;
+        var config = new TransportConfiguration(Path.Combine(folder, "heartbeat.txt"), Path.Combine(folder, "state.dpapi"),
+            Path.Combine(folder, "bootstrap.txt"), spool, new Uri($"https://127.0.0.1:{port}/v3/agent"), Installation, [],
+            [Root("root-a", rootA), Root("root-b", rootB)],
+            SupervisorPeer: new ExpectedPipePeer(@"C:\Lanlato\LanlatoSupervisor.exe", PipePeerIdentity.ServiceSid("LanlatoSupervisor")));
+        var outboxId = Guid.NewGuid();
+        File.WriteAllBytes(Path.Combine(spool, $"{outboxId:D}.event.ready"), JsonSerializer.SerializeToUtf8Bytes(
+            new TransportSpoolEvent(outboxId, new AgentV3Event(outboxId, "local_ban", DateTimeOffset.UtcNow, JsonSerializer.SerializeToElement(new { source_ip = "203.0.113.9" })))));
+        var commandId = Guid.NewGuid();
+        var now = DateTimeOffset.UtcNow;
+        var command = PackageAuthenticity.SignForTest(Encoding.UTF8.GetBytes(new JsonObject
+        {
+            ["schema_version"] = 1, ["command_id"] = commandId.ToString(), ["organization_id"] = Organization.ToString(),
+            ["server_id"] = Server.ToString(), ["agent_epoch"] = 1, ["type"] = "windows.update.check", ["payload"] = new JsonObject(),
+            ["issued_at"] = Utc(now.AddMinutes(-1)), ["not_before"] = Utc(now.AddMinutes(-1)), ["expires_at"] = Utc(now.AddMinutes(10)),
+            ["policy_version"] = 1, ["authorization"] = new JsonObject { ["capability"] = "windows.update.check", ["actor_id"] = "operator@example.test" },
+            ["key_id"] = "cmd-1", ["signature_alg"] = "PS256",
+        }.ToJsonString()), commandKey);
+        var bundle = TrustBundle(now, commandKey, ("root-a", rootA), ("root-b", rootB));
+        var requests = new List<(string Route, string? Authorization, JsonElement Body)>();
+        _ = ServeAsync(listener, port, requests, bundle, command);
+        return (folder, listener, config, commandId, outboxId, requests);
+    }
+
+    [Fact]
+    public async Task FirstCycle_EnrolsBeatsDeliversSpoolAndHandsVerifiedCommandToSupervisor()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var (folder, listener, config, commandId, outboxId, requests) = StartPortal();
+        var spool = config.SpoolPath;
+        using (listener)
         try
         {
-            var spool = Directory.CreateDirectory(Path.Combine(folder, "spool")).FullName;
-            var config = new TransportConfiguration(Path.Combine(folder, "heartbeat.txt"), Path.Combine(folder, "state.dpapi"),
-                Path.Combine(folder, "bootstrap.txt"), spool, new Uri($"https://127.0.0.1:{port}/v3/agent"), Installation, [],
-                [Root("root-a", rootA), Root("root-b", rootB)],
-                SupervisorPeer: new ExpectedPipePeer(@"C:\Lanlato\LanlatoSupervisor.exe", PipePeerIdentity.ServiceSid("LanlatoSupervisor")));
-            // The Store's outbox holds one event, written as LocalProtectionQueue writes it.
-            var outboxId = Guid.NewGuid();
-            File.WriteAllBytes(Path.Combine(spool, $"{outboxId:D}.event.ready"), JsonSerializer.SerializeToUtf8Bytes(
-                new TransportSpoolEvent(outboxId, new AgentV3Event(outboxId, "local_ban", DateTimeOffset.UtcNow, JsonSerializer.SerializeToElement(new { source_ip = "203.0.113.9" })))));
-            var commandId = Guid.NewGuid();
-            var now = DateTimeOffset.UtcNow;
-            var command = PackageAuthenticity.SignForTest(Encoding.UTF8.GetBytes(new JsonObject
-            {
-                ["schema_version"] = 1, ["command_id"] = commandId.ToString(), ["organization_id"] = Organization.ToString(),
-                ["server_id"] = Server.ToString(), ["agent_epoch"] = 1, ["type"] = "windows.update.check", ["payload"] = new JsonObject(),
-                ["issued_at"] = Utc(now.AddMinutes(-1)), ["not_before"] = Utc(now.AddMinutes(-1)), ["expires_at"] = Utc(now.AddMinutes(10)),
-                ["policy_version"] = 1, ["authorization"] = new JsonObject { ["capability"] = "windows.update.check", ["actor_id"] = "operator@example.test" },
-                ["key_id"] = "cmd-1", ["signature_alg"] = "PS256",
-            }.ToJsonString()), commandKey);
-            var bundle = TrustBundle(now, commandKey, ("root-a", rootA), ("root-b", rootB));
-            var requests = new List<(string Route, string? Authorization, JsonElement Body)>();
-            _ = ServeAsync(listener, port, requests, bundle, command);
             var local = new RecordingLocal();
             using var worker = new TransportWorker(config, NullLogger<TransportWorker>.Instance, new HttpClient(new PlainHttp()), local);
 
@@ -82,6 +95,30 @@ public sealed class TransportWorkerTests
             var last = local.Written[^1];
             Assert.Equal((1L, 1L, 1L, 1L, 1L), (last.EventSequence, last.TrustSequence, last.TrustAcknowledgedVersion, last.CommandResultSequence, last.LastServerCommandSequence));
             Assert.Equal([commandId], last.CompletedCommandIds!);
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public async Task ACommandTheSupervisorStillRunsIsHandedOnAgainUntilItsAnswerIsFinal()
+    {
+        var (folder, listener, config, commandId, _, requests) = StartPortal();
+        using (listener)
+        try
+        {
+            var local = new RecordingLocal("running", "succeeded");
+            using var worker = new TransportWorker(config, NullLogger<TransportWorker>.Instance, new HttpClient(new PlainHttp()), local);
+
+            // The portal sends the command in its first batch only.
+            await worker.RunCycleAsync(CancellationToken.None);
+            await worker.RunCycleAsync(CancellationToken.None);
+
+            Assert.Equal(2, local.Submissions.Count);
+            Assert.Equal([(commandId, 1L, "running"), (commandId, 2L, "succeeded")], requests
+                .Where(request => request.Route == "POST command-results").Select(request => request.Body.GetProperty("results")[0])
+                .Select(result => (result.GetProperty("command_id").GetGuid(), result.GetProperty("result_seq").GetInt64(), result.GetProperty("status").GetString())));
+            Assert.Equal([commandId], local.Written[^1].CompletedCommandIds!);
+            Assert.Empty(local.Written[^1].RunningCommands!);
         }
         finally { Directory.Delete(folder, true); }
     }
@@ -129,10 +166,11 @@ public sealed class TransportWorkerTests
 
     /// <summary>
     /// The portal: every route answers as the agent API expects for a first start with one pending
-    /// command. Requests are recorded in order.
+    /// command, sent in the first command batch. Requests are recorded in order.
     /// </summary>
     private static async Task ServeAsync(HttpListener listener, int port, List<(string, string?, JsonElement)> requests, byte[] bundle, byte[] command)
     {
+        var fetches = 0;
         while (true)
         {
             var context = await listener.GetContextAsync();
@@ -154,7 +192,7 @@ public sealed class TransportWorkerTests
                 "events" or "command-results" => new { schema_version = 1, accepted = 1, duplicates = 0, replayed = false },
                 "trust-bundle" => bundle,
                 "trust-ack" => new { schema_version = 1, accepted = true, bundle_version = 1 },
-                "commands?wait=0" => new { schema_version = 1, sequence = 1, commands = new[] { JsonDocument.Parse(command).RootElement }, server_time = now },
+                "commands?wait=0" => new { schema_version = 1, sequence = ++fetches, commands = fetches == 1 ? [JsonDocument.Parse(command).RootElement] : Array.Empty<JsonElement>(), server_time = now },
                 _ => throw new InvalidOperationException(route),
             };
             var bytes = answer as byte[] ?? JsonSerializer.SerializeToUtf8Bytes(answer, AgentV3Wire.Json);
@@ -212,9 +250,14 @@ public sealed class TransportWorkerTests
         }
     }
 
-    /// <summary>The machine side in memory: state writes are kept in order, Supervisor submissions recorded.</summary>
-    private sealed class RecordingLocal : ITransportLocalBoundary
+    /// <summary>
+    /// The machine side in memory: state writes are kept in order, Supervisor submissions recorded
+    /// and answered with the given statuses in turn, then succeeded.
+    /// </summary>
+    private sealed class RecordingLocal(params string[] statuses) : ITransportLocalBoundary
     {
+        private readonly Queue<string> answers = new(statuses);
+
         public List<AgentV3Credentials> Written { get; } = [];
         public List<(string Type, JsonElement Payload)> Submissions { get; } = [];
 
@@ -226,7 +269,7 @@ public sealed class TransportWorkerTests
         public Task<JsonElement> SubmitToSupervisorAsync(string type, Guid requestId, JsonElement payload, CancellationToken cancellation)
         {
             Submissions.Add((type, payload));
-            return Task.FromResult(JsonSerializer.SerializeToElement(new { request_id = requestId, result = new { status = "succeeded", selected_count = 0 } }));
+            return Task.FromResult(JsonSerializer.SerializeToElement(new { request_id = requestId, result = new { status = answers.TryDequeue(out var status) ? status : "succeeded", selected_count = 0 } }));
         }
 
         public Task<(string KeyId, string PublicKeySpki)> ReadMfaCapabilityAsync(DateTimeOffset serverTimeUtc, DateTimeOffset observedAtUtc, CancellationToken cancellation) => throw new NotSupportedException();

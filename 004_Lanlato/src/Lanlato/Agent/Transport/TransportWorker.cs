@@ -176,8 +176,13 @@ internal sealed class TransportWorker : BackgroundService
 
         var batch = await api.FetchCommandsAsync(state, cancellation);
         var done = state.CompletedCommandIds ?? [];
+        // The portal sends a command once; one the Supervisor still runs is kept and handed on
+        // again with each pass, each answer with the next result sequence, until one is final.
+        var running = (state.RunningCommands ?? []).ToDictionary(item => item.CommandId);
+        var handed = new Dictionary<Guid, JsonElement>();
         var results = new List<AgentV3CommandResult>();
-        foreach (var signed in batch.Commands)
+        long NextResultSeq(Guid id) => running.TryGetValue(id, out var prior) ? prior.ResultSeq + 1 : 1;
+        foreach (var signed in running.Values.Select(item => item.SignedCommand).Concat(batch.Commands))
         {
             AgentV3VerifiedCommand command;
             try
@@ -192,21 +197,24 @@ internal sealed class TransportWorker : BackgroundService
                 // when its id can be read.
                 if (signed.ValueKind == JsonValueKind.Object
                     && signed.TryGetProperty("command_id", out var id) && id.ValueKind == JsonValueKind.String
-                    && id.TryGetGuid(out var commandId) && !done.Contains(commandId))
-                    results.Add(Result(commandId, "rejected", "E_COMMAND_REJECTED", []));
+                    && id.TryGetGuid(out var commandId) && !done.Contains(commandId) && handed.TryAdd(commandId, signed))
+                    results.Add(Result(commandId, "rejected", "E_COMMAND_REJECTED", [], NextResultSeq(commandId)));
                 continue;
             }
-            if (!done.Contains(command.CommandId))
-                results.Add(await HandOnAsync(command, signed, state, cancellation));
+            if (!done.Contains(command.CommandId) && handed.TryAdd(command.CommandId, signed))
+                results.Add(await HandOnAsync(command, signed, state, NextResultSeq(command.CommandId), cancellation));
         }
-        if (results.Count > 0)
-            state = Persist(await api.SendCommandResultsAsync(state, [.. results], cancellation));
+        foreach (var chunk in results.Chunk(10))
+            state = Persist(await api.SendCommandResultsAsync(state, chunk, cancellation));
         // FetchCommandsAsync leaves the command sequence to its caller: it moves on once the batch
-        // is answered, and the answered ids keep a resent command from running twice.
+        // is answered, and the finally answered ids keep a resent command from running twice.
+        static bool Final(AgentV3CommandResult result) => result.Status is not ("running" or "awaiting_reboot");
         state = Persist(state with
         {
             LastServerCommandSequence = batch.Sequence,
-            CompletedCommandIds = [.. done.Concat(results.Select(result => result.CommandId)).TakeLast(128)]
+            CompletedCommandIds = [.. done.Concat(results.Where(Final).Select(result => result.CommandId)).TakeLast(128)],
+            RunningCommands = [.. results.Where(result => !Final(result))
+                .Select(result => new AgentV3RunningCommand(result.CommandId, handed[result.CommandId], result.ResultSeq))]
         });
 
         // The MFA service answers with its machine key, registered here, and applies a bundle the
@@ -234,7 +242,7 @@ internal sealed class TransportWorker : BackgroundService
     /// commands need nothing more, since what they ask for goes out with the heartbeats.
     /// </summary>
     private async Task<AgentV3CommandResult> HandOnAsync(
-        AgentV3VerifiedCommand command, JsonElement signed, AgentV3Credentials state, CancellationToken cancellation)
+        AgentV3VerifiedCommand command, JsonElement signed, AgentV3Credentials state, long resultSeq, CancellationToken cancellation)
     {
         var type = command.Type switch
         {
@@ -271,12 +279,13 @@ internal sealed class TransportWorker : BackgroundService
             outcome.TryGetProperty("error_code", out var code) ? code.GetString() : null,
             outcome.EnumerateObject()
                 .Where(item => item.Name is not ("request_id" or "status" or "error_code"))
-                .ToDictionary(item => item.Name, item => (object)item.Value.Clone()));
+                .ToDictionary(item => item.Name, item => (object)item.Value.Clone()),
+            resultSeq);
     }
 
     private static AgentV3CommandResult Result(
-        Guid commandId, string status, string? errorCode, Dictionary<string, object> evidence) =>
-        new(commandId, 1, status, evidence, DateTimeOffset.UtcNow, errorCode);
+        Guid commandId, string status, string? errorCode, Dictionary<string, object> evidence, long resultSeq = 1) =>
+        new(commandId, resultSeq, status, evidence, DateTimeOffset.UtcNow, errorCode);
 
     private AgentV3Credentials Persist(AgentV3Credentials state)
     {
