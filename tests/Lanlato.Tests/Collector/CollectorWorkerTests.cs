@@ -106,4 +106,32 @@ public sealed class CollectorWorkerTests
     }
 
     private const string Anchor = "9f86d081884c7d659a2feaa0c55ad015a3bf4f1b2b0b822cd15d6c15b0f00a08";
+
+    private static (long, string) Event(long id, int second, int eventId, params (string Name, object Value)[] data) => (id,
+        $"<Event xmlns=\"http://schemas.microsoft.com/win/2004/08/events/event\"><System><Provider Name=\"Microsoft-Windows-Security-Auditing\" />" +
+        $"<EventID>{eventId}</EventID><TimeCreated SystemTime=\"2026-01-01T12:00:{second:00}.0000000Z\" /><EventRecordID>{id}</EventRecordID>" +
+        $"<Channel>Security</Channel><Computer>HOST</Computer></System><EventData>{string.Concat(data.Select(d => $"<Data Name=\"{d.Name}\">{d.Value}</Data>"))}</EventData></Event>");
+
+    // An inbound flow as Windows writes it: the local endpoint as source, the client as destination.
+    private static (long, string) Flow(long id, int second) => Event(id, second, 5156, ("ProcessID", 1234),
+        ("Application", @"\device\harddiskvolume2\windows\system32\svchost.exe"), ("Direction", "%%14592"), ("SourceAddress", "192.0.2.10"),
+        ("SourcePort", 3389), ("DestAddress", "203.0.113.5"), ("DestPort", 50123), ("Protocol", 6));
+
+    [Theory]
+    [InlineData(25, 50123, true)]
+    [InlineData(25, 0, true)]
+    [InlineData(9, 50123, false)]
+    [InlineData(null, 50123, false)]
+    public void TypeThreeFailure_CarriesTheLatestEarlierFlowFromItsSource_AndFlowsAreAnchoredNotSent(int? flowSecond, int failurePort, bool attached)
+    {
+        var failure = Event(11, 30, 4625, ("LogonType", 3), ("IpAddress", "203.0.113.5"), ("IpPort", failurePort),
+            ("Status", "0xC000006D"), ("SubStatus", "0xC000006A"));
+        // The later flow (record 12) is not the failure's, but it anchors the batch.
+        var records = (flowSecond is { } second ? new[] { Flow(10, second) } : []).Append(failure).Append(Flow(12, 30));
+        var batch = new SecurityEventCollector().Collect(new(Guid.NewGuid(), 9, Anchor), records);
+        Assert.Equal(12, batch.After.RecordId);
+        var sent = Assert.Single(batch.Events);
+        Assert.Equal(attached ? new NlaFlowEvidence(10, new(2026, 1, 1, 12, 0, flowSecond ?? 0, TimeSpan.Zero), "203.0.113.5", 50123, "192.0.2.10", 3389, 6,
+            @"\device\harddiskvolume2\windows\system32\svchost.exe", 1234) : null, sent.NlaFlow);
+    }
 }
