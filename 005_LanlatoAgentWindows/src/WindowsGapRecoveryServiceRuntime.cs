@@ -32,7 +32,7 @@ public sealed partial class WindowsGapRecoveryServiceRuntime : IGapRecoveryServi
     private readonly Dictionary<string, DateTimeOffset> starts = new(StringComparer.Ordinal);
 
     // The Supervisor reads the lease beside its health file.
-    internal static string LeasePath(string supervisorHealthPath) =>
+    public static string LeasePath(string supervisorHealthPath) =>
         Path.Combine(Path.GetDirectoryName(supervisorHealthPath)!, "gap-recovery-maintenance.json");
 
     public WindowsGapRecoveryServiceRuntime(string protectedDataRoot, string supervisorHealthPath,

@@ -140,7 +140,7 @@ internal static class SupervisorRecovery
         Path.Combine(Path.GetDirectoryName(config.HeartbeatPath)!, "maintenance.ready");
 
     public static string GapRecoveryMaintenancePath(SupervisorConfig config) =>
-        Path.Combine(Path.GetDirectoryName(config.HealthPath)!, "gap-recovery-maintenance.json");
+        WindowsGapRecoveryServiceRuntime.LeasePath(config.HealthPath);
 
     /// <summary>
     /// Reads the lease the gap-recovery runtime publishes. A missing file means no maintenance.
