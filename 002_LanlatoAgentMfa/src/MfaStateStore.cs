@@ -325,21 +325,32 @@ public sealed class MfaStateStore : IDisposable
             throw new CryptographicException("MFA offline policy verification failed.");
         var json = JsonSerializer.Serialize(policy, Json);
         if (json.Length > 64 * 1024) throw new InvalidDataException("MFA policy exceeds storage limit.");
-        var existing = database.Scalar("SELECT policy_version FROM policy WHERE singleton=1");
-        if (existing is not null)
+        Begin();
+        try
         {
-            long current = long.Parse(existing, CultureInfo.InvariantCulture);
-            if (policy.PolicyVersion < current) throw new InvalidOperationException("MFA policy rollback denied.");
-            // A same-version policy must be identical to the stored one. In that case it is not
-            // rewritten.
-            if (policy.PolicyVersion == current)
+            var existing = database.Scalar("SELECT policy_version FROM policy WHERE singleton=1");
+            if (existing is not null)
             {
-                if (database.Scalar("SELECT policy_json FROM policy WHERE singleton=1") != json) throw new InvalidOperationException("MFA policy version equivocation denied.");
-                return;
+                long current = long.Parse(existing, CultureInfo.InvariantCulture);
+                if (policy.PolicyVersion < current) throw new InvalidOperationException("MFA policy rollback denied.");
+                // A same-version policy must be identical to the stored one. In that case it is not
+                // rewritten.
+                if (policy.PolicyVersion == current)
+                {
+                    if (database.Scalar("SELECT policy_json FROM policy WHERE singleton=1") != json) throw new InvalidOperationException("MFA policy version equivocation denied.");
+                    Rollback();
+                    return;
+                }
             }
+            database.Execute("INSERT INTO policy(singleton,policy_version,policy_json,expires_utc) VALUES(1,$version,$json,$expires) ON CONFLICT(singleton) DO UPDATE SET policy_version=excluded.policy_version,policy_json=excluded.policy_json,expires_utc=excluded.expires_utc",
+                ("$version", policy.PolicyVersion), ("$json", json), ("$expires", policy.ExpiresAt.ToString("O")));
+            Commit();
         }
-        database.Execute("INSERT INTO policy(singleton,policy_version,policy_json,expires_utc) VALUES(1,$version,$json,$expires) ON CONFLICT(singleton) DO UPDATE SET policy_version=excluded.policy_version,policy_json=excluded.policy_json,expires_utc=excluded.expires_utc",
-            ("$version", policy.PolicyVersion), ("$json", json), ("$expires", policy.ExpiresAt.ToString("O")));
+        catch
+        {
+            TryRollback();
+            throw;
+        }
     }
 
     /// <summary>
