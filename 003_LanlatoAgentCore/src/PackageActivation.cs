@@ -54,7 +54,9 @@ public static class PackageActivation
         }
         catch
         {
-            if (Directory.Exists(next)) Directory.Delete(next, true);
+            try { if (Directory.Exists(next)) Directory.Delete(next, true); }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
             // If the old tree was moved aside but the new one never arrived, the backup is moved
             // back so destination is not left empty.
             if (!Directory.Exists(destination) && Directory.Exists(backup)) Directory.Move(backup, destination);
