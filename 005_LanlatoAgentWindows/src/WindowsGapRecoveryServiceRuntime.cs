@@ -259,6 +259,7 @@ public sealed partial class WindowsGapRecoveryServiceRuntime : IGapRecoveryServi
             return evidence.GetProperty("acknowledged").GetBoolean() ? "ok" : "not_acknowledged";
         }
         catch (IOException) { return "read_error"; }
+        catch (InvalidDataException) { return "read_error"; }
         catch (UnauthorizedAccessException) { return "access_denied"; }
         catch (JsonException) { return "json_error"; }
         catch (InvalidOperationException) { return "schema_error"; }
@@ -290,7 +291,8 @@ public sealed partial class WindowsGapRecoveryServiceRuntime : IGapRecoveryServi
             return seen.SetEquals(AllowedServices);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or
-            JsonException or InvalidOperationException or KeyNotFoundException or FormatException)
+            JsonException or InvalidOperationException or KeyNotFoundException or FormatException or
+            InvalidDataException)
         {
             return false;
         }

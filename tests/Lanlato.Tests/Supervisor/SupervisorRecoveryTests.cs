@@ -163,6 +163,18 @@ public sealed class SupervisorRecoveryTests : IDisposable
         Assert.Equal((covers, invalid), (GapRecoveryMaintenanceLeasePolicy.Covers(read.Lease, "LanlatoStore"), read.Invalid));
     }
 
+    [Fact]
+    public void AHealthFileCaughtEmptyIsPolledAgainInsteadOfEndingTheRecoveryWait()
+    {
+        var config = Config();
+        File.WriteAllText(config.HealthPath, "");
+        var now = DateTimeOffset.UtcNow;
+        var lease = new GapRecoveryMaintenanceLease(1, Guid.NewGuid(), new string('a', 64), ["LanlatoCollector", "LanlatoStore"], now, now.AddMinutes(7));
+
+        Assert.Equal("read_error", WindowsGapRecoveryServiceRuntime.SupervisorAcknowledgementStatus(config.HealthPath, lease, now));
+        Assert.False(WindowsGapRecoveryServiceRuntime.TryValidateClosedCircuits(config.HealthPath, now));
+    }
+
     [Theory]
     [InlineData("none")]
     [InlineData("empty")]
