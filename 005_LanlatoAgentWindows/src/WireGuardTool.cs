@@ -165,10 +165,11 @@ public sealed class WireGuardTool : IWireGuardPeerTool, IWireGuardEndpointTool, 
             var endpoints = ParseEndpoints(endpointBytes);
             var handshakes = ParseHandshakes(handshakeBytes);
             var transfers = ParseTransferCounters(transferBytes);
-            // The three listings come from separate runs, so peers can change between them. If the
-            // key sets differ, the call throws rather than mixing data from different states.
-            if (!endpoints.Keys.ToHashSet(StringComparer.Ordinal).SetEquals(handshakes.Keys)
-                || !endpoints.Keys.ToHashSet(StringComparer.Ordinal).SetEquals(transfers.Keys))
+            // The three listings come from separate runs, so peers can change between them. Peers
+            // without an endpoint are absent from the endpoint listing; otherwise, if the key sets
+            // differ, the call throws rather than mixing data from different states.
+            if (!handshakes.Keys.ToHashSet(StringComparer.Ordinal).SetEquals(transfers.Keys)
+                || !endpoints.Keys.ToHashSet(StringComparer.Ordinal).IsSubsetOf(handshakes.Keys))
             {
                 throw new InvalidDataException("WireGuard runtime observation mismatch.");
             }
@@ -234,6 +235,7 @@ public sealed class WireGuardTool : IWireGuardPeerTool, IWireGuardEndpointTool, 
         }
         // The hash is checked again before every launch, not just at construction, so a file
         // replaced after construction is refused.
+        using var pin = new FileStream(executable, FileMode.Open, FileAccess.Read, FileShare.Read);
         VerifyExecutable();
         var start = new ProcessStartInfo
         {
@@ -244,6 +246,7 @@ public sealed class WireGuardTool : IWireGuardPeerTool, IWireGuardEndpointTool, 
         foreach (var argument in arguments) start.ArgumentList.Add(argument);
         using var process = new Process { StartInfo = start, EnableRaisingEvents = true };
         if (!process.Start()) throw new Win32Exception("WireGuard tool failed to start.");
+        pin.Dispose();
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
         deadline.CancelAfter(ExecutionDeadline);
         try
@@ -354,6 +357,8 @@ public sealed class WireGuardTool : IWireGuardPeerTool, IWireGuardEndpointTool, 
         foreach (var fields in ParseRuntimeLines(bytes))
         {
             ValidatePublicKey(fields[0]);
+            if (fields[1] == "(none)")
+                continue;
             if (!IPEndPoint.TryParse(fields[1], out var endpoint))
                 throw new InvalidDataException("WireGuard endpoint observation rejected.");
             ValidateEndpoint(endpoint);
