@@ -78,11 +78,11 @@ internal sealed class SupervisorWorker : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        // The guard loop uses a linked source so the finally block can stop it even when the loop
-        // exits by an exception. The IPC loop follows only the host token.
+        // The guard and IPC loops use a linked source so the finally block can stop them even when
+        // the loop exits by an exception.
         using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
         var guard = GuardLoopAsync(cancellation.Token);
-        var gapIpc = GapRecoveryIpcLoopAsync(stoppingToken);
+        var gapIpc = GapRecoveryIpcLoopAsync(cancellation.Token);
         using var timer = new PeriodicTimer(TimeSpan.FromSeconds(5));
 
         try
@@ -331,7 +331,7 @@ internal sealed class SupervisorWorker : BackgroundService
             // Cancellation is swallowed only when this method requested it, so other cancellations
             // still surface.
             try { await guard; } catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
-            try { await gapIpc; } catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { }
+            try { await gapIpc; } catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
         }
     }
 

@@ -3,6 +3,8 @@ using System.Text.Json.Nodes;
 using Lanlato.Agent.Core;
 using Lanlato.Agent.Supervisor;
 using Lanlato.Agent.Windows;
+using Microsoft.Extensions.Hosting.Internal;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Lanlato.Tests.Supervisor;
 
@@ -133,6 +135,26 @@ public sealed class SupervisorRecoveryTests : IDisposable
         Directory.Delete(Path.GetDirectoryName(mfa)!, true);
         Assert.Throws<InvalidDataException>(() => SupervisorRecovery.Initialize(Config("LanlatoMfa", "LanlatoGuard")));
         Assert.False(Directory.Exists(Path.GetDirectoryName(mfa)));
+    }
+
+    [Fact]
+    public async Task AFailedHealthWriteEndsTheSupervisorWithItsErrorWhileTheHostRuns()
+    {
+        // A folder where the health file should be makes every health write fail. The recovery
+        // pipe loop runs, since the transport configuration is complete.
+        var config = Config() with
+        {
+            InstallationId = Guid.NewGuid(), OwnerSid = "S-1-5-18", TransportStatePath = Path.Combine(root, "transport.dpapi"),
+            TransportPeer = new ExpectedPipePeer(Path.Combine(root, "transport"), PipePeerIdentity.ServiceSid("LanlatoTransport")),
+        };
+        Directory.CreateDirectory(config.HealthPath);
+        using var worker = new SupervisorWorker(config, NullLogger<SupervisorWorker>.Instance,
+            new ApplicationLifetime(NullLogger<ApplicationLifetime>.Instance));
+
+        // The host is never stopped, so only the worker's own stop can end the pipe loop.
+        await worker.StartAsync(CancellationToken.None);
+
+        await Assert.ThrowsAsync<IOException>(() => worker.ExecuteTask!.WaitAsync(TimeSpan.FromSeconds(30)));
     }
 
     [Theory]
