@@ -128,12 +128,13 @@ sealed partial class EnrollmentForm : Form
         }
         catch (AccessApiException ex) when (ex.StatusCode == System.Net.HttpStatusCode.NotFound && ex.ErrorCode == "device_not_found")
         {
-            // Any sign of a rotation keeps the record at schema 3 with its epoch. Otherwise it is
-            // stored as schema 2 with epoch 0, e.g. schema 2, active generation 1, no pending key.
-            var archivedAsV3 = state.Schema == 3 || state.ActiveKeyGeneration > 1 || state.PendingKeyGeneration > 0;
+            // Schema 3 or above, or any sign of a rotation, keeps the record at schema 3 or above
+            // with its epoch. Otherwise it is stored as schema 2 with epoch 0, e.g. schema 2,
+            // active generation 1, no pending key.
+            var archivedAsV3 = state.Schema >= 3 || state.ActiveKeyGeneration > 1 || state.PendingKeyGeneration > 0;
             stateStore.Save(state with
             {
-                Schema = archivedAsV3 ? 3 : 2,
+                Schema = archivedAsV3 ? Math.Max(state.Schema, 3) : 2,
                 IdentityEpoch = archivedAsV3 ? state.IdentityEpoch : 0,
                 Status = "not_registered",
                 UpdatedAt = DateTimeOffset.UtcNow
