@@ -89,17 +89,19 @@ internal sealed class AccessBrokerWorker : BackgroundService
                 logger.LogWarning("Access broker recovered an interrupted session.");
             }
         }
-        // A disabled loop waits until the host stops, so the shutdown path can await both tasks
-        // the same way.
+        // A disabled loop waits until the loops are stopped, so the shutdown path can await both
+        // tasks the same way. The loops stop with the host, or when a failed heartbeat write ends
+        // this method.
+        using var loops = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
         Task control = configuration.Enabled && configuration.LegacyCoreAuthorityEnabled
-            ? ControlLoopAsync(stoppingToken)
-            : DisabledAsync(stoppingToken);
+            ? ControlLoopAsync(loops.Token)
+            : DisabledAsync(loops.Token);
         // api and provisioner may be null here: api when the client tunnel is off, provisioner
         // under user isolation. The handler checks api and uses userProvisioners instead in that
         // case.
         Task interactive = configuration.Enabled && configuration.ClientRoleInstalled
-            ? InteractiveLoopAsync(api!, provisioner!, stoppingToken)
-            : DisabledAsync(stoppingToken);
+            ? InteractiveLoopAsync(api!, provisioner!, loops.Token)
+            : DisabledAsync(loops.Token);
         using var heartbeat = new PeriodicTimer(TimeSpan.FromSeconds(5));
         try
         {
@@ -122,8 +124,9 @@ internal sealed class AccessBrokerWorker : BackgroundService
             {
                 session.Cancel();
             }
+            loops.Cancel();
             try { await Task.WhenAll(control, interactive); }
-            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { }
+            catch (OperationCanceledException) when (loops.IsCancellationRequested) { }
             finally
             {
                 foreach (Lazy<AccessClientWireGuardProvisioner> value in userProvisioners.Values)

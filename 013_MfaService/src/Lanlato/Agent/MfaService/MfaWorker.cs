@@ -79,10 +79,12 @@ internal sealed partial class MfaWorker(
             )
             : null;
 
+        // The listeners stop with the host, or when a failed heartbeat write ends this method.
+        using var listeners = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
         Task listener = ListenAsync(
             processor!,
             clockTrust,
-            stoppingToken
+            listeners.Token
         );
         // Provisioning listens only when a policy key is configured.
         Task provisioning = policyKey is null
@@ -92,7 +94,7 @@ internal sealed partial class MfaWorker(
                 machineKey,
                 policyKey,
                 clockTrust,
-                stoppingToken
+                listeners.Token
             );
         using var timer = new PeriodicTimer(TimeSpan.FromSeconds(5));
         try
@@ -112,14 +114,15 @@ internal sealed partial class MfaWorker(
         }
         finally
         {
-            // Only cancellation caused by the stop token is swallowed. Any other listener fault
+            // Only cancellation this method requested is swallowed. Any other listener fault
             // propagates out of ExecuteAsync.
+            listeners.Cancel();
             try
             {
                 await listener;
             }
             catch (OperationCanceledException)
-                when (stoppingToken.IsCancellationRequested)
+                when (listeners.IsCancellationRequested)
             {
             }
             try
@@ -127,7 +130,7 @@ internal sealed partial class MfaWorker(
                 await provisioning;
             }
             catch (OperationCanceledException)
-                when (stoppingToken.IsCancellationRequested)
+                when (listeners.IsCancellationRequested)
             {
             }
         }
