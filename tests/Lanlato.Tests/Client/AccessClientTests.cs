@@ -13,7 +13,7 @@ namespace Lanlato.Tests.Client;
 public sealed class AccessClientTests
 {
     private static string ClientSource([CallerFilePath] string path = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path)!, "..", "..", "..", "010_LanlatoAccessClient", "src"));
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path)!, "..", "..", "..", "Lanlato.Access.Client", "src"));
 
     [Fact]
     public void EveryTextTheClientNamesIsShippedWithTheArgumentsItsCallersPass()
