@@ -44,9 +44,9 @@ internal sealed partial class EnrollmentForm : Form
 			AccessOperationProof.PrepareGrantState(accessIdentity, "connectivity", grantId, leaseId)
 			};
 			var statusEvidence = AccessOperationProof.PrepareGrantState(accessIdentity, "status", grantId, leaseId);
-			const int wirePathReady = 1;
+			const int schemaVersion = 1;
 			var relayRequest = new AccessClientRelayConnectRequest(
-				wirePathReady,
+				schemaVersion,
 				Guid.NewGuid(), connection.ResourceId, connection.RequestId, grantId, leaseId,
 				statusEvidence,
 				stateProofs,
@@ -325,17 +325,17 @@ internal sealed partial class EnrollmentForm : Form
 		// The connection is marked before awaiting, so later ticks skip it.
 		expired.Value.CleanupAttempted = true;
 		var resourceId = expired.Key;
-		var expiredHadTime = DateTimeOffset.UtcNow >= expired.Value.ExpiresAt;
+		var accessExpired = DateTimeOffset.UtcNow >= expired.Value.ExpiresAt;
 		// The timer is paused while this async handler runs, so ticks cannot overlap. It restarts
 		// below only while uncleaned connections remain.
 		leaseExpiryTimer.Stop();
 		// Expiry cleanup is limited to 20 seconds.
 		operation = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-		SetBusy(true, expiredHadTime ? UiText.Get("SecureAccessExpiredClosingTheSession") : UiText.Get("RDPSessionEndedClosingAccess"));
+		SetBusy(true, accessExpired ? UiText.Get("SecureAccessExpiredClosingTheSession") : UiText.Get("RDPSessionEndedClosingAccess"));
 		try
 		{
 			await DisconnectActiveAsync(resourceId, operation.Token).ConfigureAwait(true);
-			status.Text = expiredHadTime ? UiText.Get("SecureAccessExpiredSessionClosed") : UiText.Get("RDPSessionEndedAccessClosed");
+			status.Text = accessExpired ? UiText.Get("SecureAccessExpiredSessionClosed") : UiText.Get("RDPSessionEndedAccessClosed");
 		}
 		catch (OperationCanceledException) { status.Text = UiText.Get("SessionCleanupIsUnconfirmedTryDisconnectAgain"); }
 		catch (Exception error) when (IsAccessFailure(error)) { status.Text = CleanupFailureMessage(resourceId, error); }

@@ -78,8 +78,8 @@ public sealed class AgentV3CapabilityContract
             // Each entry must equal one known row in all five fields. The file cannot add a type
             // or widen a command's effect, payload kind or time limit. For example,
             // windows.update.install is accepted only with windows_maintenance and 4800 seconds.
-            bool supported = type == "agent.status" && capability == "agent.status" &&
-                             effect == "read_only" && payloadKind == "empty_object" && maxTtl == 3600;
+            bool agentStatus = type == "agent.status" && capability == "agent.status" &&
+                               effect == "read_only" && payloadKind == "empty_object" && maxTtl == 3600;
             bool gapRecovery = type == "collector.gap_recover" && capability == "collector.gap_recover" &&
                                effect == "privileged_recovery" && payloadKind == "collector_gap_recovery_v1" &&
                                maxTtl == 600;
@@ -105,7 +105,7 @@ public sealed class AgentV3CapabilityContract
             bool agentUpdateInstall = type == "agent.update.install" && capability == type &&
                                       effect == "agent_update" && payloadKind == "agent_update_v1" &&
                                       maxTtl == 3600;
-            if (!supported && !gapRecovery && !windowsRefresh && !windowsUpdateCheck &&
+            if (!agentStatus && !gapRecovery && !windowsRefresh && !windowsUpdateCheck &&
                 !windowsUpdateInstall && !windowsReboot && !windowsRebootReview &&
                 !windowsDefenderQuickScan && !agentUpdateInstall)
             {

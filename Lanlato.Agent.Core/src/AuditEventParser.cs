@@ -108,13 +108,13 @@ public static class AuditEventParser
         if (!long.TryParse(Single(sys, "EventRecordID").Value, NumberStyles.None, CultureInfo.InvariantCulture, out var recordId) || recordId <= 0) throw new InvalidDataException("Invalid record ID.");
         var id = Number(Single(sys, "EventID").Value);
         var session = id is 4778 or 4779;
-        var justSession = session ? OptionalField(fields, "SessionName") : null;
+        var sessionName = session ? OptionalField(fields, "SessionName") : null;
         // Only names starting with "RDP-Tcp#" and at most 64 chars survive; any other value
         // becomes null.
-        if (justSession is null || justSession.Length > 64 || !justSession.StartsWith("RDP-Tcp#", StringComparison.OrdinalIgnoreCase) || justSession.Any(char.IsControl)) justSession = null;
+        if (sessionName is null || sessionName.Length > 64 || !sessionName.StartsWith("RDP-Tcp#", StringComparison.OrdinalIgnoreCase) || sessionName.Any(char.IsControl)) sessionName = null;
         // 4778/4779 carry no LogonType field. They get 10 when the session name passed the RDP
         // check, otherwise 0.
-        var logonType = session ? justSession is null ? 0 : 10 : Number(Field("LogonType"));
+        var logonType = session ? sessionName is null ? 0 : 10 : Number(Field("LogonType"));
         var username = QualifiedUsername(OptionalField(fields, session ? "AccountDomain" : "TargetDomainName"), OptionalField(fields, session ? "AccountName" : "TargetUserName"));
         // 4634 always yields an empty IP, session events allow a missing ClientAddress, and all
         // others require IpAddress.
@@ -129,7 +129,7 @@ public static class AuditEventParser
             id == 4625 ? Status(Field("SubStatus")) : 0,
             Convert.ToHexString(SHA256.HashData(Utf8.GetBytes(xml))).ToLowerInvariant(),
             Username: username,
-            SourcePort: OptionalPort(fields, "IpPort"), SessionName: justSession,
+            SourcePort: OptionalPort(fields, "IpPort"), SessionName: sessionName,
             SessionLogonId: (logonType == 10 && id != 4625)
                 ? SessionId(OptionalField(fields, session ? "LogonID" : "TargetLogonId")) : null,
             SourceHost: BoundedMetadata(OptionalField(fields, session ? "ClientName" : "WorkstationName")),

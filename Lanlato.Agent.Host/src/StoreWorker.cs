@@ -696,7 +696,7 @@ internal sealed class StoreWorker : BackgroundService
                                 message.Payload.GetProperty("policy").GetRawText(),
                                 IpcSession.JsonOptions) ??
                             throw new InvalidDataException("Missing Access acknowledgement policy.");
-                        string accepted = message.Payload.GetProperty("status").GetString() ??
+                        string status = message.Payload.GetProperty("status").GetString() ??
                             throw new InvalidDataException("Missing Access acknowledgement status.");
                         // An explicit JSON null becomes a null error code. A missing property
                         // throws and quarantines the connection.
@@ -706,7 +706,7 @@ internal sealed class StoreWorker : BackgroundService
                         bool created = store.EnqueueAccessPolicyAcknowledgement(
                             message.Payload.GetProperty("batch_sequence").GetInt64(),
                             policy,
-                            accepted,
+                            status,
                             errorCode,
                             message.Payload.GetProperty("now_utc").GetDateTimeOffset());
                         payload = JsonSerializer.SerializeToElement(new

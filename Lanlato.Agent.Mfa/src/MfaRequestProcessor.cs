@@ -117,9 +117,9 @@ public sealed class MfaRequestProcessor
             sid =>
             {
                 var encrypted = store.ReadEncryptedSubject(sid) ?? throw new InvalidDataException("MFA subject disappeared during challenge.");
-                var subject = MfaSecretCryptography.Decrypt(encrypted, wrappingKey);
+                var secret = MfaSecretCryptography.Decrypt(encrypted, wrappingKey);
                 // A subject with no stored counter is reported as -1.
-                return (subject, store.ReadCounter(sid) ?? -1);
+                return (secret, store.ReadCounter(sid) ?? -1);
             },
             (sid, counter) => store.TryAdvanceCounter(sid, counter, now), wire.Code.AsSpan(), out var grant);
         LastDiagnostic = decision switch

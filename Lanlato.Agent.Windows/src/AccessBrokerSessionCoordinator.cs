@@ -130,7 +130,7 @@ public sealed class AccessBrokerSessionCoordinator
         }
         finally
         {
-            Exception? afterFailure = null;
+            Exception? permitFailure = null;
             try
             {
                 // The permit is removed before the process is terminated, so the client loses
@@ -141,7 +141,7 @@ public sealed class AccessBrokerSessionCoordinator
             }
             catch (Exception ex)
             {
-                afterFailure = ex;
+                permitFailure = ex;
             }
 
             Exception? cleanupFailure = null;
@@ -179,8 +179,8 @@ public sealed class AccessBrokerSessionCoordinator
             if (cleanupFailure is not null)
                 ExceptionDispatchInfo.Capture(cleanupFailure).Throw();
 
-            if (afterFailure is not null)
-                ExceptionDispatchInfo.Capture(afterFailure).Throw();
+            if (permitFailure is not null)
+                ExceptionDispatchInfo.Capture(permitFailure).Throw();
 
             // The block filters are removed and the journal entry is cleared only when the permit
             // was removed and the process cleanup did not throw. After any earlier failure, the

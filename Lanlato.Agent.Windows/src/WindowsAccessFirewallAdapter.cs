@@ -35,27 +35,27 @@ public sealed class WindowsAccessFirewallAdapter : IAccessFirewallAdapter, IDisp
             catch (COMException exception) when (exception.HResult == unchecked((int)0x80070002)) { return null; }
             catch (FileNotFoundException exception) when (exception.HResult == unchecked((int)0x80070002)) { return null; }
 
-            var segment = (dynamic)source;
+            var firewallRule = (dynamic)source;
             // Failed parsing leaves port at 0. NumberStyles.None rejects signs and spaces, so
             // ranges like "80-90" or lists also give 0.
-            _ = int.TryParse((string)segment.LocalPorts, NumberStyles.None, CultureInfo.InvariantCulture, out var port);
+            _ = int.TryParse((string)firewallRule.LocalPorts, NumberStyles.None, CultureInfo.InvariantCulture, out var port);
             return new AccessFirewallObservation(
-                (string)segment.Name,
-                (string)segment.Description,
-                (string?)segment.Grouping ?? "",
-                (int)segment.Protocol,
-                NormalizeExactHosts((string)segment.LocalAddresses),
+                (string)firewallRule.Name,
+                (string)firewallRule.Description,
+                (string?)firewallRule.Grouping ?? "",
+                (int)firewallRule.Protocol,
+                NormalizeExactHosts((string)firewallRule.LocalAddresses),
                 port,
-                NormalizeExactHosts((string)segment.RemoteAddresses),
-                InterfaceAlias(segment.Interfaces),
-                (int)segment.Profiles,
-                (string?)segment.ApplicationName ?? "",
-                (string?)segment.ServiceName ?? "",
-                (string)segment.InterfaceTypes,
-                (bool)segment.EdgeTraversal,
-                (bool)segment.Enabled,
-                (int)segment.Direction == 1,
-                (int)segment.Action == 1);
+                NormalizeExactHosts((string)firewallRule.RemoteAddresses),
+                InterfaceAlias(firewallRule.Interfaces),
+                (int)firewallRule.Profiles,
+                (string?)firewallRule.ApplicationName ?? "",
+                (string?)firewallRule.ServiceName ?? "",
+                (string)firewallRule.InterfaceTypes,
+                (bool)firewallRule.EdgeTraversal,
+                (bool)firewallRule.Enabled,
+                (int)firewallRule.Direction == 1,
+                (int)firewallRule.Action == 1);
         }
         finally { Release(source); }
     }
@@ -63,12 +63,12 @@ public sealed class WindowsAccessFirewallAdapter : IAccessFirewallAdapter, IDisp
     public void AddDisabled(AccessWindowsFirewallRule rule)
     {
         Validate(rule);
-        var segment = default(object);
+        var firewallRule = default(object);
         try
         {
-            segment = Activator.CreateInstance(
+            firewallRule = Activator.CreateInstance(
                 Type.GetTypeFromProgID("HNetCfg.FWRule", throwOnError: true)!)!;
-            dynamic value = segment;
+            dynamic value = firewallRule;
             value.Name = rule.Name;
             value.Description = rule.OwnershipTag;
             value.Grouping = "Lanlato3Access";
@@ -88,17 +88,17 @@ public sealed class WindowsAccessFirewallAdapter : IAccessFirewallAdapter, IDisp
             // back.
             value.Interfaces = new object[] { rule.InterfaceAlias };
             value.EdgeTraversal = false;
-            rules.Add(segment);
+            rules.Add(firewallRule);
         }
-        finally { Release(segment); }
+        finally { Release(firewallRule); }
     }
 
     public void Enable(string name)
     {
         ValidateName(name);
-        var segment = default(object);
-        try { segment = rules.Item(name); ((dynamic)segment).Enabled = true; }
-        finally { Release(segment); }
+        var firewallRule = default(object);
+        try { firewallRule = rules.Item(name); ((dynamic)firewallRule).Enabled = true; }
+        finally { Release(firewallRule); }
     }
 
     public void Retag(AccessWindowsFirewallRule previous, AccessWindowsFirewallRule proposed)
@@ -115,17 +115,17 @@ public sealed class WindowsAccessFirewallAdapter : IAccessFirewallAdapter, IDisp
         // value passed in is the one just observed on that rule.
         if (existing is null || !AccessWindowsPlatformEffectAdapter.Exact(existing, previous, existing.Enabled))
             throw new UnauthorizedAccessException("Firewall predecessor ownership changed.");
-        var segment = default(object);
+        var firewallRule = default(object);
         try
         {
-            segment = rules.Item(previous.Name);
+            firewallRule = rules.Item(previous.Name);
             // The description is checked again on a fresh COM object right before the write,
             // because the object read above has already been released.
-            if ((string)((dynamic)segment).Description != previous.OwnershipTag)
+            if ((string)((dynamic)firewallRule).Description != previous.OwnershipTag)
                 throw new UnauthorizedAccessException("Firewall predecessor tag changed.");
-            ((dynamic)segment).Description = proposed.OwnershipTag;
+            ((dynamic)firewallRule).Description = proposed.OwnershipTag;
         }
-        finally { Release(segment); }
+        finally { Release(firewallRule); }
     }
 
     public void Delete(string name)

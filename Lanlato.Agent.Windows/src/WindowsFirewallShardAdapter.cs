@@ -74,24 +74,24 @@ public sealed class WindowsFirewallShardAdapter : IFirewallShardAdapter, IDispos
         try
         {
             rule = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule", true)!);
-            dynamic observedRule = rule!;
-            observedRule.Name = snapshot.RuleName;
-            observedRule.Description = metadata;
+            dynamic newRule = rule!;
+            newRule.Name = snapshot.RuleName;
+            newRule.Description = metadata;
             // The rule is added disabled and takes effect only after a later Enable call.
-            observedRule.Enabled = false;
-            observedRule.Protocol = snapshot.Key.Protocol;
-            observedRule.LocalAddresses = snapshot.LocalAddress;
-            observedRule.LocalPorts = snapshot.LocalPort.ToString(CultureInfo.InvariantCulture);
-            observedRule.RemoteAddresses = snapshot.RemoteAddresses;
-            observedRule.RemotePorts = "*";
-            observedRule.Direction = 1;
-            observedRule.Action = 0;
+            newRule.Enabled = false;
+            newRule.Protocol = snapshot.Key.Protocol;
+            newRule.LocalAddresses = snapshot.LocalAddress;
+            newRule.LocalPorts = snapshot.LocalPort.ToString(CultureInfo.InvariantCulture);
+            newRule.RemoteAddresses = snapshot.RemoteAddresses;
+            newRule.RemotePorts = "*";
+            newRule.Direction = 1;
+            newRule.Action = 0;
             // 7 combines the domain, private and public profiles (1|2|4).
-            observedRule.Profiles = 7;
-            observedRule.InterfaceTypes = "All";
-            observedRule.EdgeTraversal = false;
-            observedRule.Grouping = "Lanlato3";
-            ((dynamic)rules).Add(observedRule);
+            newRule.Profiles = 7;
+            newRule.InterfaceTypes = "All";
+            newRule.EdgeTraversal = false;
+            newRule.Grouping = "Lanlato3";
+            ((dynamic)rules).Add(newRule);
         }
         finally
         {

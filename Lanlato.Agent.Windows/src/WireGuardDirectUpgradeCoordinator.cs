@@ -109,11 +109,11 @@ public sealed class WireGuardDirectUpgradeCoordinator
                 // The handshake must be newer than both the pre-switch reading and the relay's
                 // last handshake, so an old relay handshake never counts as direct.
                 bool directHandshake =
-                    observed.LatestHandshake is { } ondemand &&
+                    observed.LatestHandshake is { } latestHandshake &&
                     (current.LatestHandshake is null ||
-                        ondemand > current.LatestHandshake.Value) &&
+                        latestHandshake > current.LatestHandshake.Value) &&
                     (relayActivation.Active.LatestHandshake is null ||
-                        ondemand > relayActivation.Active.LatestHandshake.Value);
+                        latestHandshake > relayActivation.Active.LatestHandshake.Value);
                 // Both directions must have grown. Without counters, the handshake alone decides.
                 bool directCounters = !countersAvailable ||
                     (observed.ReceivedBytes > current.ReceivedBytes &&
