@@ -89,8 +89,7 @@ public static class AccessResourceBindingProtocol
             throw new InvalidDataException("WireGuard public key rejected.");
         }
 
-        byte[] result = buffer.ToArray();
-        return result;
+        return buffer.ToArray();
     }
 
     private static void ValidateHostRoute(string value, int prefix, AddressFamily family)

@@ -174,9 +174,8 @@ internal sealed class LocalProtectionQueue
     private static T Read<T>(string path)
     {
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-        var length = stream.Length;
         // Files must hold 1 to 32768 bytes.
-        if (length is < 1 or > MaxFileBytes) throw new InvalidDataException("Protection queue file bounds rejected.");
+        if (stream.Length is < 1 or > MaxFileBytes) throw new InvalidDataException("Protection queue file bounds rejected.");
         return JsonSerializer.Deserialize<T>(stream, Options) ?? throw new InvalidDataException("Protection queue file is empty.");
     }
 

@@ -393,8 +393,7 @@ internal sealed class SupervisorWorker : BackgroundService
                         "Supervisor IPC peer role rejected.");
                 }
                 stage = "hello_reply";
-                var helloAck = IpcSession.Accept(hello, "transport");
-                await WriteIpcAsync(pipe, helloAck, cancellation);
+                await WriteIpcAsync(pipe, IpcSession.Accept(hello, "transport"), cancellation);
 
                 stage = "request_read";
                 using var requestFrame = await IpcFrame.ReadAsync(

@@ -100,8 +100,7 @@ public sealed class AccessClientRelaySessionCoordinator
                 // runtime task then just waits for the lifetime to be cancelled.
                 if(upgrade.Active.Endpoint.Equals(address))
                 {
-                    Task direct_runtime=Task.Delay(Timeout.InfiniteTimeSpan,lifetime.Token);
-                    return new AccessClientRelayHandle(binding,"direct",direct_runtime,lifetime,
+                    return new AccessClientRelayHandle(binding,"direct",Task.Delay(Timeout.InfiniteTimeSpan,lifetime.Token),lifetime,
                         ()=>CleanupAsync(key,route,true,true),
                         token=>endpointTool.ReadPeerEndpointAsync(tunnelName,key,token));
                 }

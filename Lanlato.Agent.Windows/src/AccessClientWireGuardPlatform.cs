@@ -16,7 +16,7 @@ public sealed class AccessClientWireGuardPlatform(IWireGuardKeyGenerator keyGene
             throw new InvalidOperationException("Existing client identity requires public-key derivation.");
         var key = WireGuardDpapiConfiguration.ReadClientPrivateKey(configurationPath, tunnelName, listenPort);
         // The key is zeroed only on failure. On success it is returned inside the key material.
-        try { var privateKey = key; return new WireGuardKeyMaterial(privateKey, await deriver.DerivePublicKeyAsync(key, cancellation).ConfigureAwait(false)); }
+        try { return new WireGuardKeyMaterial(key, await deriver.DerivePublicKeyAsync(key, cancellation).ConfigureAwait(false)); }
         catch { CryptographicOperations.ZeroMemory(key); throw; }
     }
     public async Task ActivateAsync(Guid deviceId, Guid installationId, byte[] privateKey,

@@ -186,10 +186,9 @@ public sealed class AccessWindowsPlatformEffectAdapter : IAccessPlatformEffectAd
     public async Task<bool> RemoveAndVerifyAsync(AgentV3AccessPolicy policy, bool retainWireGuardPeer, CancellationToken cancellation)
     {
         AccessWindowsDataplanePlan plan = AccessWindowsDataplanePlan.Create(policy, _tunnelName);
-        AccessWindowsFirewallRule[] firewallRules = plan.FirewallRules;
         // Firewall rules are removed before routes and the peer. A rule may be enabled or disabled
         // but must otherwise match.
-        foreach (AccessWindowsFirewallRule rule in firewallRules)
+        foreach (AccessWindowsFirewallRule rule in plan.FirewallRules)
         {
             AccessFirewallObservation firewallObservation = _firewall.Read(rule.Name);
             if (firewallObservation != null)
@@ -208,8 +207,7 @@ public sealed class AccessWindowsPlatformEffectAdapter : IAccessPlatformEffectAd
         // Retaining the peer also keeps its routes.
         if (!retainWireGuardPeer)
         {
-            AccessWindowsRoute[] routes = plan.Routes;
-            foreach (AccessWindowsRoute route in routes)
+            foreach (AccessWindowsRoute route in plan.Routes)
             {
                 AccessRouteObservation routeObservation = _routes.Read(route);
                 if (routeObservation != null)
