@@ -77,7 +77,7 @@ public sealed partial class AccessConnectionCoordinator
     }
 
     public async Task<AccessConnectionSession> ConnectAsync(AccessCatalogueResourceResponse resource,
-        int durationSeconds = 1800, TimeSpan? enforcementTimeout = null, TimeSpan? pollInterval = null,
+        int durationSeconds = AccessGrantDuration.Standard, TimeSpan? enforcementTimeout = null, TimeSpan? pollInterval = null,
         CancellationToken cancellationToken = default)
     {
         ValidateResource(resource);

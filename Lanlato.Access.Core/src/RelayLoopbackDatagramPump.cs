@@ -152,7 +152,7 @@ public sealed class RelayLoopbackDatagramPump
                 System.Net.Sockets.SocketFlags.None,
                 cancellationToken).ConfigureAwait(false);
             // An invalid local datagram ends the whole pump; it is not skipped.
-            if (received > 1600
+            if (received > RelayStreamFraming.MaximumDatagramLength
                 || !RelayStreamFraming.IsWireGuardDatagram(datagram.AsSpan(0, received)))
             {
                 throw new InvalidDataException(
