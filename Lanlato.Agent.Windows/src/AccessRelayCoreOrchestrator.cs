@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using GuidItem = System.Guid;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -12,9 +11,9 @@ public sealed class AccessRelayCoreOrchestrator
 {
     private IAccessRelayCoreBoundary boundary;
     private int maximumConcurrent;
-    private readonly Dictionary<GuidItem, Active> active =
+    private readonly Dictionary<Guid, Active> active =
         [];
-    private readonly Dictionary<GuidItem, BoundAccessRelaySession> pending =
+    private readonly Dictionary<Guid, BoundAccessRelaySession> pending =
         [];
     public AccessRelayCoreOrchestrator(
         IAccessRelayCoreBoundary boundary,
