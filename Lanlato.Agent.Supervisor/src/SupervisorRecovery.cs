@@ -107,7 +107,7 @@ internal static class SupervisorRecovery
         }
 
         var info = new FileInfo(path);
-        // A valid marker is about 55 bytes: a 20-character prefix, a 33-character round-trip
+        // A valid marker is about 57 bytes: a 23-character prefix, a 33-character round-trip
         // timestamp and a newline.
         if (info.Length is < 1 or > 128)
         {
