@@ -49,7 +49,7 @@ internal sealed partial class EnrollmentForm : Form
         if (!accessCatalogueReady) return;
         using var dialog = new Form { Text = UiText.Get("CreateServerGroup"), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(16), Font = Font, BackColor = LanlatoBrand.Background };
         var layout = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
-        var name = new TextBox { Width = 350, MaxLength = 120, AccessibleName = UiText.Get("ServerGroupName"), PlaceholderText = UiText.Get("ServerGroupName") };
+        var name = new TextBox { Width = 350, MaxLength = PersonalServerNames.MaximumLength, AccessibleName = UiText.Get("ServerGroupName"), PlaceholderText = UiText.Get("ServerGroupName") };
         var error = new Label { ForeColor = Color.Firebrick, AutoSize = true, Visible = false, MaximumSize = new Size(350, 0) };
         var accept = new Button { Text = UiText.Get("SavePersonalServerName") };
         var cancel = new Button { Text = UiText.Get("CancelPersonalServerName"), DialogResult = DialogResult.Cancel };

@@ -117,7 +117,7 @@ internal sealed partial class EnrollmentForm : Form
         FlowLayoutPanel panel = new() { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
         TextBox name = new()
         {
-            Name = "personalServerName", Width = 370, MaxLength = 120,
+            Name = "personalServerName", Width = 370, MaxLength = PersonalServerNames.MaximumLength,
             Text = selected.PersonalName ?? selected.Hostname,
             AccessibleName = UiText.Get("RenameServerLocally")
         };

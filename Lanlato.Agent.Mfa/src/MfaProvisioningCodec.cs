@@ -92,7 +92,7 @@ public static class MfaProvisioningCodec
             // Decrypting shows the wrapping key opens each envelope and that it holds a 20-byte
             // secret. The plaintext is wiped at once, and only the wrapped envelopes are returned.
             var opened = MfaSecretCryptography.Decrypt(secret, wrappingKey);
-            try { if (opened.Length != 20) throw new CryptographicException("MFA TOTP secret length rejected."); }
+            try { if (opened.Length != TotpVerifier.SecretBytes) throw new CryptographicException("MFA TOTP secret length rejected."); }
             finally { CryptographicOperations.ZeroMemory(opened); }
         }
         return new VerifiedMfaProvisioning(parsed.ProvisioningVersion, policy, secrets);

@@ -161,7 +161,7 @@ public sealed class MfaStateStore : IDisposable
             // The secret is decrypted only to prove that it opens with this wrapping key and is 20
             // bytes long. The finally block zeroes it even when the length check throws.
             var secret = MfaSecretCryptography.Decrypt(subject, wrappingKey);
-            try { if (secret.Length != 20) throw new CryptographicException("MFA TOTP secret length rejected."); }
+            try { if (secret.Length != TotpVerifier.SecretBytes) throw new CryptographicException("MFA TOTP secret length rejected."); }
             finally { CryptographicOperations.ZeroMemory(secret); }
             var json = JsonSerializer.Serialize(subject, Json);
             if (json.Length > 16 * 1024) throw new InvalidDataException("MFA envelope exceeds storage limit.");

@@ -381,7 +381,7 @@ internal sealed class SupervisorWorker : BackgroundService
                 using var helloFrame = await IpcFrame.ReadAsync(
                     pipe,
                     TimeSpan.FromSeconds(2),
-                    131_072,
+                    IpcFrame.MaximumBytes,
                     cancellation);
                 var hello = JsonSerializer.Deserialize<IpcHello>(
                         helloFrame.RootElement.GetRawText(),
@@ -399,7 +399,7 @@ internal sealed class SupervisorWorker : BackgroundService
                 using var requestFrame = await IpcFrame.ReadAsync(
                     pipe,
                     TimeSpan.FromSeconds(2),
-                    131_072,
+                    IpcFrame.MaximumBytes,
                     cancellation);
                 var message = JsonSerializer.Deserialize<IpcMessage>(
                         requestFrame.RootElement.GetRawText(),
@@ -911,7 +911,7 @@ internal sealed class SupervisorWorker : BackgroundService
             stream,
             Encoding.UTF8.GetBytes(JsonSerializer.Serialize(value)),
             TimeSpan.FromSeconds(2),
-            131_072,
+            IpcFrame.MaximumBytes,
             cancellation);
 
     private async Task GuardLoopAsync(CancellationToken cancellation)

@@ -30,18 +30,18 @@ internal static class SupervisorPipeClient
             installationId, "supervisor", expectedSupervisor, cancellation, false).ConfigureAwait(false);
         IpcHello hello = IpcSession.Hello("transport");
         await IpcFrame.WriteAsync(
-            pipe, JsonSerializer.SerializeToUtf8Bytes(hello), TimeSpan.FromSeconds(2), 131_072, cancellation).ConfigureAwait(false);
+            pipe, JsonSerializer.SerializeToUtf8Bytes(hello), TimeSpan.FromSeconds(2), IpcFrame.MaximumBytes, cancellation).ConfigureAwait(false);
         using JsonDocument ackFrame = await IpcFrame.ReadAsync(
-            pipe, TimeSpan.FromSeconds(2), 131_072, cancellation).ConfigureAwait(false);
+            pipe, TimeSpan.FromSeconds(2), IpcFrame.MaximumBytes, cancellation).ConfigureAwait(false);
         IpcHelloAck ack = JsonSerializer.Deserialize<IpcHelloAck>(ackFrame.RootElement.GetRawText(), IpcSession.JsonOptions) ??
                           throw new InvalidDataException("Missing Supervisor IPC acknowledgement.");
         IpcSession.VerifyAck(hello, ack);
         IpcSession session = new(hello.SessionId);
         IpcMessage request = session.Request(type, payload);
         await IpcFrame.WriteAsync(
-            pipe, JsonSerializer.SerializeToUtf8Bytes(request), TimeSpan.FromSeconds(2), 131_072, cancellation).ConfigureAwait(false);
+            pipe, JsonSerializer.SerializeToUtf8Bytes(request), TimeSpan.FromSeconds(2), IpcFrame.MaximumBytes, cancellation).ConfigureAwait(false);
         using JsonDocument responseFrame = await IpcFrame.ReadWithInitialWaitAsync(
-            pipe, TimeSpan.FromMinutes(5), TimeSpan.FromSeconds(2), 131_072, cancellation).ConfigureAwait(false);
+            pipe, TimeSpan.FromMinutes(5), TimeSpan.FromSeconds(2), IpcFrame.MaximumBytes, cancellation).ConfigureAwait(false);
         IpcMessage message = JsonSerializer.Deserialize<IpcMessage>(responseFrame.RootElement.GetRawText(), IpcSession.JsonOptions) ??
                              throw new InvalidDataException("Missing Supervisor IPC response.");
         session.Receive(message);

@@ -337,9 +337,9 @@ public static class AccessStorePipeClient
         using Stream pipe = await ConnectStore(installationId, expectedStore, cancellation).ConfigureAwait(false);
         IpcHello hello = IpcSession.Hello(role);
         await IpcFrame.WriteAsync(
-            pipe, JsonSerializer.SerializeToUtf8Bytes(hello), TimeSpan.FromSeconds(2), 131_072, cancellation).ConfigureAwait(false);
+            pipe, JsonSerializer.SerializeToUtf8Bytes(hello), TimeSpan.FromSeconds(2), IpcFrame.MaximumBytes, cancellation).ConfigureAwait(false);
         using JsonDocument ackFrame = await IpcFrame.ReadAsync(
-            pipe, TimeSpan.FromSeconds(2), 131_072, cancellation).ConfigureAwait(false);
+            pipe, TimeSpan.FromSeconds(2), IpcFrame.MaximumBytes, cancellation).ConfigureAwait(false);
         IpcHelloAck ack = JsonSerializer.Deserialize<IpcHelloAck>(ackFrame.RootElement.GetRawText(), IpcSession.JsonOptions) ??
                           throw new InvalidDataException("Missing Store IPC acknowledgement.");
         // The request is only written after the ack matches this hello, so the payload never goes
@@ -348,9 +348,9 @@ public static class AccessStorePipeClient
         IpcSession session = new(hello.SessionId);
         IpcMessage request = session.Request(type, payload);
         await IpcFrame.WriteAsync(
-            pipe, JsonSerializer.SerializeToUtf8Bytes(request), TimeSpan.FromSeconds(2), 131_072, cancellation).ConfigureAwait(false);
+            pipe, JsonSerializer.SerializeToUtf8Bytes(request), TimeSpan.FromSeconds(2), IpcFrame.MaximumBytes, cancellation).ConfigureAwait(false);
         using JsonDocument responseFrame = await IpcFrame.ReadAsync(
-            pipe, TimeSpan.FromSeconds(2), 131_072, cancellation).ConfigureAwait(false);
+            pipe, TimeSpan.FromSeconds(2), IpcFrame.MaximumBytes, cancellation).ConfigureAwait(false);
         IpcMessage message = JsonSerializer.Deserialize<IpcMessage>(responseFrame.RootElement.GetRawText(), IpcSession.JsonOptions) ??
                              throw new InvalidDataException("Missing Store IPC response.");
         // Every reply passes the session check first, including an error reply, before its type is

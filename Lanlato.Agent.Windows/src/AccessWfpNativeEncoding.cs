@@ -156,7 +156,7 @@ public static class AccessWfpNativeEncoding
         // non-persistent with weight 15. ClearActionRight is never accepted.
         if (!filter.Conditions.Select(x => x.Kind).SequenceEqual(filter.Action == AccessWfpAction.Block ? block : allow) &&
             (filter.Action != AccessWfpAction.Permit || !filter.Conditions.Select(x => x.Kind).SequenceEqual(brokerAllow)) || filter.ClearActionRight || filter.Persistent != (filter.Action == AccessWfpAction.Block) ||
-            filter.Weight != (filter.Action == AccessWfpAction.Block ? 14 : 15))
+            filter.Weight != (filter.Action == AccessWfpAction.Block ? AccessWfpBrokerPlan.BlockWeight : AccessWfpBrokerPlan.PermitWeight))
             throw new InvalidDataException("WFP native filter shape rejected.");
     }
 
