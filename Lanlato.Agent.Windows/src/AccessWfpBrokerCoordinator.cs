@@ -56,10 +56,11 @@ public sealed class AccessWfpBrokerCoordinator
                 permitMayExist = observed == AccessWfpFilterState.Exact;
                 if (!permitMayExist)
                 {
+                    // Set before AddAsync, since an add that fails or is cancelled may already
+                    // have installed the permit.
+                    permitMayExist = true;
                     await engine.AddAsync(plan.PermitFilter, plan.OwnershipTag,
                         cancellationToken).ConfigureAwait(false);
-                    // Set only after AddAsync returns.
-                    permitMayExist = true;
                 }
                 if (await engine.ObserveAsync(plan.PermitFilter,
                         plan.OwnershipTag, cancellationToken)

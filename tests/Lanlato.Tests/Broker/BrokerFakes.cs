@@ -5,10 +5,12 @@ namespace Lanlato.Tests.Broker;
 /// <summary>
 /// Filters in memory, keyed like WFP by filter key; a stored filter with another tag reads as a
 /// conflict. Every change is written to the shared log as "add block", "remove permit" and so on.
+/// With PermitAddFailsAfterInstall set, adding a permit stores it and then throws.
 /// </summary>
 internal sealed class RecordingWfpEngine(List<string> log) : IAccessWfpFilterEngine
 {
     public readonly Dictionary<Guid, string> Filters = [];
+    public bool PermitAddFailsAfterInstall;
 
     public Task<AccessWfpFilterState> ObserveAsync(AccessWfpFilterSpec filter, string ownershipTag, CancellationToken cancellationToken) =>
         Task.FromResult(!Filters.TryGetValue(filter.FilterKey, out var tag) ? AccessWfpFilterState.Missing
@@ -18,6 +20,7 @@ internal sealed class RecordingWfpEngine(List<string> log) : IAccessWfpFilterEng
     {
         log.Add("add " + Name(filter));
         Filters.Add(filter.FilterKey, ownershipTag);
+        if (PermitAddFailsAfterInstall && filter.Action == AccessWfpAction.Permit) throw new IOException("add permit failed late");
         return Task.CompletedTask;
     }
 

@@ -73,6 +73,17 @@ public sealed class BrokerSessionTests
     }
 
     [Fact]
+    public async Task APermitAddThatFailsAfterInstallingIsRolledBackAndTheBlockStays()
+    {
+        var log = new List<string>();
+        var plan = Plan();
+        var engine = new RecordingWfpEngine(log) { PermitAddFailsAfterInstall = true };
+        await Assert.ThrowsAsync<IOException>(() => new AccessWfpBrokerCoordinator(engine).ActivateAsync(plan));
+        Assert.Equal(["add block", "add permit", "remove permit"], log);
+        Assert.Equal([plan.BlockFilter.FilterKey], engine.Filters.Keys);
+    }
+
+    [Fact]
     public async Task RecoveryLeavesAForeignFilterAndKeepsTheJournal()
     {
         var log = new List<string>();
